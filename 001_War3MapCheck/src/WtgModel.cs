@@ -65,6 +65,7 @@ namespace War3MapCheck
     internal class WtgFile
     {
         public bool Ok;
+        public bool FromJ;
         public string Error = "";
         public string Path = "";
         public int VarCount;

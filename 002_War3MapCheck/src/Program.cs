@@ -162,7 +162,7 @@ namespace War3MapCheck
             }
             _noPause = noPause;
             // 交互服务默认关，--web 才开
-            _web = _webOn;
+            _web = _webOn && !_webOff;
             // Cleanup runs before the update self-test or check, so files left by an earlier
             // update are removed first.
             Updater.CleanupOldFiles();

@@ -74,7 +74,7 @@ namespace War3MapCheck
         // ---------- 触发器定义加载 ----------
 
         static Dictionary<string, Dictionary<string, UiDef>> UI = NewUi();
-        static List<string> LoadLog = new List<string>();
+        internal static List<string> LoadLog = new List<string>();
 
         static Dictionary<string, Dictionary<string, UiDef>> NewUi()
         {

@@ -251,7 +251,7 @@ namespace War3MapCheck
             new HType{Key="rgnAdd",Name="区域 Region",DelKey="rgnDel",ExtraKey=null,Handoff=true},
             new HType{Key="itmAdd",Name="物品 Item",DelKey="itmDel",ExtraKey=null,Handoff=true},
         };
-        private static readonly Dictionary<string, Regex> RxMap = BuildRxMap();
+        internal static readonly Dictionary<string, Regex> RxMap = BuildRxMap();
         private static readonly Regex HxStoreRx = new Regex(
             @"call\s+Save(\w+Handle)\s*\(([^,]+),([^,]+),([^,]+),\s*(?:Add\w+|Create\w+)", RegexOptions.Compiled);
         private static readonly Regex HxLoadToVarRx = new Regex(

@@ -105,7 +105,7 @@ namespace War3MapCheck
         }
 
         // -------- 规范化：非 ASCII 字母数字下划线的字节 → _；去末尾 _。 --------
-        private static string NameKey(string name)
+        internal static string NameKey(string name)
         {
             var sb = new StringBuilder(name.Length + 8);
             // Works on UTF-8 bytes, so each non-ASCII character becomes several underscores. "触发A"

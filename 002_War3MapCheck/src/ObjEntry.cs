@@ -10,6 +10,8 @@ namespace War3MapCheck
         public string Name = "";
         public string Suffix = "";
         public Dictionary<string, string> F = new Dictionary<string, string>(StringComparer.Ordinal);
+        // 字段键 → 中文名（lni 里写在键上面的 -- 注释）
+        public Dictionary<string, string> Labels = new Dictionary<string, string>(StringComparer.Ordinal);
 
         public string Get(string fieldKey)
         {
@@ -17,6 +19,10 @@ namespace War3MapCheck
             return F.TryGetValue(fieldKey, out v) ? v : "";
         }
 
-        public string Label(string fieldKey) { throw new NotImplementedException("[triggers]"); }
+        public string Label(string fieldKey)
+        {
+            string v;
+            return Labels.TryGetValue(fieldKey, out v) ? v : "";
+        }
     }
 }

@@ -171,11 +171,12 @@ namespace War3MapCheck.Tests
 
 
         [Fact]
-        public void Qa_SampleScriptPasses()
+        public void Qa_SampleScriptAndInteractiveSelfTestPass()
         {
             string outp;
-            Proc.Run(Proc.Checker, "--qa", out outp);
+            Assert.Equal(0, Proc.Run(Proc.Checker, "--qa", out outp));
             Assert.Contains("QA PASS", outp);
+            Assert.Contains("交互自测 PASS", outp);
         }
     }
 }

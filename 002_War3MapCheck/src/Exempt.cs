@@ -216,8 +216,9 @@ namespace War3MapCheck
                 string text = File.Exists(path) ? ReadRaw(path, out bom) : "";
                 if (id.Length > 0 && Rules(prof).Exists(r => r.Get("报告页ID") == id)) return true;
                 string nl = text.IndexOf("\r\n", StringComparison.Ordinal) >= 0 || text.IndexOf('\n') < 0 ? "\r\n" : "\n";
-                if (text.Length > 0 && !text.EndsWith("\n", StringComparison.Ordinal)) text += nl;
-                WriteRaw(path, text + line + nl, bom);
+                // 没有尾换行的档案：换行加在前面、自己不带尾换行，删掉时连前面那个换行一起删，字节复原
+                if (text.Length > 0 && !text.EndsWith("\n", StringComparison.Ordinal)) WriteRaw(path, text + nl + line, bom);
+                else WriteRaw(path, text + line + nl, bom);
                 return true;
             }
             catch (Exception ex) { err = "写豁免档案失败：" + ex.Message; return false; }

@@ -47,7 +47,7 @@ namespace War3MapCheck
             sb.Append("kind\ttrigger_idx\ttrigger\tseq\tdepth\tpath\tsection\tname\ttitle\tstart\tend\n");
             foreach (var t in f.Triggers)
             {
-                sb.Append("T\t").Append(t.Index).Append('\t').Append(Esc(t.Name)).Append("\t\t\t\t\t")
+                sb.Append("T\t").Append(t.Index).Append('\t').Append(Esc(t.Name)).Append("\t\t\t\t\t\t")
                   .Append(Esc(t.Name)).Append('\t').Append(t.Start).Append('\t').Append(t.End).Append('\n');
                 // seq counts nodes in visiting order and restarts at zero for each trigger.
                 int seq = 0;

@@ -430,11 +430,14 @@ namespace War3MapCheck
 
         static WtgEca ReadEca(bool isChild, bool isArg)
         {
+            int start = r.I;             // 记录在 wtg 里的字节范围 [Start, End)
             int type = r.I32();          // 0 事件 1 条件 2 动作
             int childId = isChild ? r.I32() : 0;
             string name = r.Z();
             int enable = r.I32();
-            return ReadEcaInto(type, childId, name, enable);
+            var e = ReadEcaInto(type, childId, name, enable);
+            e.Start = start; e.End = r.I;
+            return e;
         }
 
         // 顶层按类型分组，子动作按 childId 分组。
@@ -449,8 +452,10 @@ namespace War3MapCheck
             for (int x = 0; x < count; x++)
             {
                 // inlined ReadEca
+                int start = r.I;
                 int type = r.I32(); int childId = isChild ? r.I32() : 0; string name = r.Z(); int enable = r.I32();
                 WtgEca e = ReadEcaInto(type, childId, name, enable);
+                e.Start = start; e.End = r.I;
                 // Top-level items are grouped by their ECA type (0/1/2). Children are grouped by
                 // their child slot, so items from one slot stay together even when the slots are
                 // interleaved in the file.
@@ -1055,7 +1060,7 @@ namespace War3MapCheck
                 int trgNum = r.I32();
                 for (int tg = 0; tg < trgNum; tg++)
                 {
-                    var t = new WtgTrigger { Index = tg + 1 };
+                    var t = new WtgTrigger { Index = tg + 1, Start = r.I };
                     t.Name = r.Z(); t.Des = r.Z(); t.Type = r.I32();
                     t.Enable = r.I32(); t.Wct = r.I32(); t.Close = r.I32(); t.Run = r.I32();
                     // A category id not declared in the header is shown as "?" plus the id, so -1
@@ -1066,6 +1071,7 @@ namespace War3MapCheck
                         int max = r.I32();
                         if (max > 0) t.Roots = ReadEcas(max, false, new[] { "事件", "条件", "动作" });
                     }
+                    t.End = r.I;
                     foreach (var el in t.Roots) foreach (var e in el.Items) t.EcaCount += e.Count;
                     RenderLines(t);
 

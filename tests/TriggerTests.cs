@@ -44,6 +44,11 @@ namespace War3MapCheck.Tests
             "    call TriggerAddAction(gg_trg_Boss_Drop, function Trig_Boss_Drop_Actions)\n" +
             "endfunction\n" +
             "//***************************************************************************\n" +
+            "function Helper_Sync takes nothing returns nothing\n" +
+            "    if (GetLocalPlayer() == Player(0)) then\n" +
+            "        call DisableTrigger(gg_trg_Spawn)\n" +
+            "    endif\n" +
+            "endfunction\n" +
             "function main takes nothing returns nothing\n" +
             "endfunction\n";
 

@@ -7,12 +7,12 @@ namespace War3MapCheck.Tests
 {
     public class PackTests
     {
-        // 用 Debian 的 smpq 把工程里的文件打成 .w3x
+        // 用 Debian 的 smpq 把工程 map\ 里的文件打成 .w3x
         internal static string MakeMap(string root, string name, params string[] files)
         {
             string map = Path.Combine(root, name);
             string o;
-            Assert.Equal(0, Proc.Run("smpq", "-c -M 1 \"" + map + "\" " + string.Join(" ", files.Select(f => "\"" + f + "\"")), out o));
+            Assert.Equal(0, Proc.Run("smpq", "-c -M 1 \"" + map + "\" " + string.Join(" ", files.Select(f => "\"" + f + "\"")), out o, 120000, Path.Combine(root, "map")));
             return map;
         }
 
@@ -31,7 +31,6 @@ namespace War3MapCheck.Tests
         {
             string root = TriggerTests.Project(), map = Path.Combine(root, "map");
             File.WriteAllBytes(Path.Combine(map, "war3map.w3u"), W3u());
-            Directory.SetCurrentDirectory(map);
             string w3x = MakeMap(root, "测试图.w3x", "war3map.j", "war3map.wtg", "war3map.w3u");
             string outDir = Path.Combine(root, "out");
             var r = MapPack.Import(w3x, outDir, true);
@@ -75,7 +74,6 @@ namespace War3MapCheck.Tests
         public void GuiSelfTest_RecheckChildLocatesFindingsFromEvidence()
         {
             string root = TriggerTests.Project();
-            Directory.SetCurrentDirectory(Path.Combine(root, "map"));
             string w3x = MakeMap(root, "翻译.w3x", "war3map.j", "war3map.wtg");
             string o;
             Assert.Equal(0, Proc.Run(Proc.Checker, "--翻译自测 \"" + w3x + "\"", out o, 300000));

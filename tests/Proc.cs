@@ -12,7 +12,7 @@ namespace War3MapCheck.Tests
         public static string Checker { get { return Path.Combine(TestDir, "War3Map检查器.exe"); } }
         public static string Repo { get { return Path.GetFullPath(Path.Combine(TestDir, "..", "..", "..")); } }
 
-        public static int Run(string file, string args, out string output, int timeoutMs = 120000)
+        public static int Run(string file, string args, out string output, int timeoutMs = 120000, string cwd = null)
         {
             bool exe = file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
             var psi = new ProcessStartInfo(exe ? "mono" : file, exe ? "\"" + file + "\" " + args : args)
@@ -20,6 +20,9 @@ namespace War3MapCheck.Tests
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
             };
+            if (cwd != null) psi.WorkingDirectory = cwd;
+            // 与 README 的启动命令一样：exe 旁的 python.exe 等替身在 PATH 上
+            psi.EnvironmentVariables["PATH"] = TestDir + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH");
             var sb = new StringBuilder();
             using (var p = new Process { StartInfo = psi })
             {

@@ -498,7 +498,7 @@ namespace War3MapCheck
         }
 
         // 起子进程，收 stdout+stderr；CreateNoWindow：不弹黑窗
-        static int RunProc(string file, string args, string cwd, out string log)
+        internal static int RunProc(string file, string args, string cwd, out string log)
         {
             var psi = new ProcessStartInfo(file, args);
             psi.WorkingDirectory = cwd;

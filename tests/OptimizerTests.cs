@@ -1,0 +1,80 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace War3MapCheck.Tests
+{
+    public class OptimizerTests
+    {
+        // 工程图再加一处 Location 泄露（「创建未销毁 → 补销毁」修复器命中它）打成 .w3x
+        static string Map()
+        {
+            string root = TriggerTests.Project(), dir = Path.Combine(root, "map");
+            string j = Path.Combine(dir, "war3map.j");
+            File.WriteAllText(j, File.ReadAllText(j).Replace("    call AddSpecialEffectLoc(\"a.mdl\"", "    local location l = Location(0, 0)\n    call AddSpecialEffectLoc(\"a.mdl\""));
+            return PackTests.MakeMap(root, "优化.w3x", "war3map.j", "war3map.wtg");
+        }
+
+        [Fact]
+        public void OptSelfTest_TakesReorderConditionsOnACopy()
+        {
+            string map = Map(), o;
+            byte[] before = File.ReadAllBytes(map);
+            Assert.Equal(0, Proc.Run(Proc.Checker, "--优化自测 \"" + map + "\"", out o, 300000));
+            Assert.Contains("创建未销毁 → 补销毁（Location / 单位组 / 特效 …） ready    工具在 命中 1 类", o);
+            Assert.Contains("[reorder_conditions_map.py 替身] 条件顺序重排", o);
+            Assert.Contains("[优化自测] PASS", o);
+            Assert.Equal(before, File.ReadAllBytes(map));                      // 原图不动
+        }
+
+        [Fact]
+        public void OptToolSelfTest_WalksTheWindowBackEnd()
+        {
+            string map = Map(), o;
+            Assert.Equal(0, Proc.Run(Proc.Checker, "--优化工具自测 \"" + map + "\"", out o, 300000));
+            Assert.DoesNotContain("FAIL", o);
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(map), "优化_已优化.w3x")));
+        }
+
+        [Fact]
+        public void Export_WritesCsvAndHtml()
+        {
+            string map = Map(), csv = Path.ChangeExtension(map, ".csv"), html = Path.ChangeExtension(map, ".html"), o;
+            Assert.Equal(0, Proc.Run(Proc.Checker, "--导出结果 \"" + map + "\" --输出 \"" + csv + "\"", out o, 300000));
+            var rows = File.ReadAllLines(csv);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(csv).Take(3));
+            Assert.Equal("严重度,优化,类别,标题,编辑器触发器,涉及触发器数,证据,建议", rows[0]);
+            Assert.Contains(rows, r => r.Contains(",\"这一类只提供整图修复（一键优化）\",\"泄露\",\"Location 点 未销毁"));
+            Assert.Equal(0, Proc.Run(Proc.Checker, "--导出结果 \"" + map + "\" --输出 \"" + html + "\"", out o, 300000));
+            Assert.Contains("<td>Spawn</td>", File.ReadAllText(html));
+        }
+
+        [Fact]
+        public void SingleFixability_FollowsTheFindingKind()
+        {
+            var reorder = new Finding { Title = "条件顺序逆序（贵条件排在便宜条件之前）：2 个 If" };
+            Assert.Contains("整图", 工具.单条可行性(reorder));                  // 没定位到触发器
+            reorder.TriggerRefs.Add("Spawn");
+            Assert.Equal("", 工具.单条可行性(reorder));
+            var ui = new Finding { Title = "平台 UI 回调重入：进入/离开回调里同步改界面 2 个", Evidence = "…\n  1. 商店界面（2 个回调）→ 动作：显示\n  2. Boss血条（1 个回调）→ 命中：DzFrameShow\n" };
+            Assert.Equal(new[] { "商店界面", "Boss血条" }, 工具.回调名(ui));
+            Assert.Equal("", 工具.单条可行性(ui));
+            var lock1 = new Finding { Title = "「无视条件」派发绕过了目标的重入锁：1 个目标", Evidence = "…\n  1. Boss_Drop（被「无视条件」派发 3 处）\n" };
+            var m = AnalysisTests.Parse(TriggerTests.J);
+            m.Bridge = TriggerBridge.Build(m.L, WtgLoader.Load(WtgFile()));
+            Assert.Equal(new[] { "Boss 掉落" }, 工具.派发目标(lock1, m));
+            Assert.Equal("", 工具.单条可行性(lock1));
+            Assert.Contains("仅建议", 工具.单条可行性(new Finding { Title = "函数直接调用自身（递归爆栈）" }));
+            Assert.Contains("汇总项", 工具.单条可行性(new Finding { Title = "累积热点榜：最高约 1 个/秒" }));
+            Assert.True(工具.是YDWE注入行("    set ydl_localvar_step = LoadInteger(YDHT, 1, 2)"));
+            Assert.False(工具.是YDWE注入行("    call KillUnit(u)"));
+        }
+
+        static string WtgFile()
+        {
+            string p = Path.Combine(Proc.TempDir(), "war3map.wtg");
+            File.WriteAllBytes(p, TriggerTests.WtgBytes());
+            return p;
+        }
+    }
+}

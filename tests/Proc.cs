@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 
+// WtgLoader 的读取状态是静态的（检查器本来就单线程用它），测试不并行
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace War3MapCheck.Tests
 {
     // 像用户那样起一个程序（exe 走 mono），收下它的输出和退出码
@@ -36,10 +39,12 @@ namespace War3MapCheck.Tests
             }
         }
 
+        // 测试跑完（进程退出时）删掉
         public static string TempDir()
         {
             string d = Path.Combine(Path.GetTempPath(), "w3mc-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(d);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(d, true); } catch { } };
             return d;
         }
     }

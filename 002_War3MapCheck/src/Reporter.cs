@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace War3MapCheck
 {
@@ -64,7 +65,7 @@ namespace War3MapCheck
             LastOrder = order;
 
             var sb = new StringBuilder();
-            string name = Path.GetFileName(m.SrcPath.Length > 0 ? m.SrcPath : m.FilePath);
+            string name = Program.LabelOf(m.SrcPath.Length > 0 ? m.SrcPath : m.FilePath);
             sb.Append("<!DOCTYPE html><html lang=\"zh-CN\"><head><meta charset=\"utf-8\"><title>检查报告 - ").Append(E(name)).Append("</title><style>")
               .Append(Css).Append("</style></head><body>\n<h1>War3Map 检查报告：").Append(E(name)).Append("</h1>\n");
             sb.Append("<p class=\"meta\">脚本：").Append(E(m.FilePath));
@@ -173,7 +174,8 @@ namespace War3MapCheck
             if (f.Kind.Length > 0) sb.Append("　写法：").Append(E(f.Kind));
             sb.Append("</div>");
             if (f.Evidence.Length > 0) sb.Append("<pre>").Append(E(f.Evidence)).Append("</pre>");
-            if (f.EvidenceCn.Length > 0 && f.EvidenceCn != f.Evidence) sb.Append("<pre>").Append(E(f.EvidenceCn)).Append("</pre>");
+            if (f.EvidenceCn.Length > 0 && Regex.Replace(f.EvidenceCn, @"\s", "") != Regex.Replace(f.Evidence, @"\s", ""))
+                sb.Append("<div class=\"meta\">证据（中文）：</div><pre>").Append(E(f.EvidenceCn)).Append("</pre>");
             if (f.GuiText.Length > 0) sb.Append("<div class=\"meta\">编辑器里对应：</div><pre>").Append(E(f.GuiText)).Append("</pre>");
             if (f.Advice.Length > 0) sb.Append("<div>建议：").Append(E(f.Advice)).Append("</div>");
             sb.Append("</div>\n");

@@ -7,7 +7,7 @@ namespace War3MapCheck.Tests
     public class OptimizerTests
     {
         // 工程图再加一处 Location 泄露（「创建未销毁 → 补销毁」修复器命中它）打成 .w3x
-        static string Map()
+        internal static string Map()
         {
             string root = TriggerTests.Project(), dir = Path.Combine(root, "map");
             string j = Path.Combine(dir, "war3map.j");

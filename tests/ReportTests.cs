@@ -104,5 +104,14 @@ namespace War3MapCheck.Tests
             Assert.Equal("Trig_Spawn_Actions", fx["func"]);
             Assert.Equal(fs.Count, html.Split(new[] { "<span class=\"ttl\">" }, System.StringSplitOptions.None).Length - 1);
         }
+
+        [Fact]
+        public void SelfTestOnAMap_ExemptsAndRestoresThroughTheReportPage()
+        {
+            string o;
+            Assert.Equal(0, Proc.Run(Proc.Checker, "--selftest \"" + OptimizerTests.Map() + "\"", out o, 300000));
+            Assert.Contains("OK   勾「物品掉落」→ 写入整类豁免", o);
+            Assert.Contains("交互自测 PASS", o);
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace War3MapCheck
     internal static class Exempt
     {
         // 可整类静默的写法
-        public static string[] KINDS = { "初始放置", "库函数", "条件顺序", "本地分支", "高频周期", "物编文本", "禁用节点" };
+        public static string[] KINDS = { "初始放置", "库函数", "物品掉落", "条件顺序", "本地分支", "高频周期", "物编文本", "禁用节点" };
 
         private static readonly string[] MatchKeys = { "触发器", "函数", "标题包含", "写法" };
 
@@ -145,6 +145,7 @@ namespace War3MapCheck
             string t = f.Title;
             if (f.Category == "泄露" && (f.TriggerKey == "(底层系统库函数)" || t.IndexOf("YDWE 内建库", StringComparison.Ordinal) >= 0)) return "库函数";
             if (f.Category == "泄露" && m != null && (m.OneTime.Contains(f.FuncName) || f.FuncName.StartsWith("Init", StringComparison.Ordinal))) return "初始放置";
+            if (f.Category == "泄露" && t.StartsWith("物品 Item 未销毁", StringComparison.Ordinal)) return "物品掉落";
             if (t.IndexOf("条件顺序逆序", StringComparison.Ordinal) >= 0) return "条件顺序";
             if (t.IndexOf("被「禁用」的节点", StringComparison.Ordinal) >= 0) return "禁用节点";
             if (f.Category == "异步") return "本地分支";

@@ -41,7 +41,6 @@ namespace War3MapCheck
             string p = ProfilePath(name);
             if (!File.Exists(p))
             {
-                Directory.CreateDirectory(Dir);
                 File.WriteAllText(p, "# 豁免档案：" + name + "\r\n# 每行一条：键 = 值 | 键 = 值 | 理由 = …（键：触发器 / 函数 / 标题包含 / 写法）\r\n\r\n", new UTF8Encoding(true));
             }
             return name;
@@ -200,11 +199,7 @@ namespace War3MapCheck
             return new UTF8Encoding(false).GetString(b, bom ? 3 : 0, b.Length - (bom ? 3 : 0));
         }
 
-        private static void WriteRaw(string path, string text, bool bom)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text, new UTF8Encoding(bom));
-        }
+        private static void WriteRaw(string path, string text, bool bom) { File.WriteAllText(path, text, new UTF8Encoding(bom)); }
 
         public static bool AddRule(string prof, string id, string line, out string err)
         {

@@ -28,7 +28,6 @@ namespace War3MapCheck
             new[] { "war3map.w3b", "destructable", "bnam", "bsuf", "bsca", "scale" },
             new[] { "war3map.w3d", "doodad", "dnam", "dsuf", "", "" },
         };
-        private static readonly string[] LniTables = { "unit", "ability", "item", "buff", "upgrade", "destructable", "doodad" };
 
         private static bool IsMpq(byte[] head)
         {
@@ -82,7 +81,7 @@ namespace War3MapCheck
                     catch (Exception ex) { notes.Add(of[0] + " 读不懂（" + ex.Message + "），这部分物编跳过"); }
                 }
                 string tdir = Path.Combine(dir, "table");
-                foreach (string t in LniTables)
+                foreach (string t in ObjTable.Kinds)
                 {
                     string p = Path.Combine(tdir, t + ".ini");
                     Directory.CreateDirectory(tdir);
@@ -91,7 +90,7 @@ namespace War3MapCheck
                     ObjTable.ReadIni(Program.ReadSmart(p), obj.TableOf(t));
                     obj.Loaded = true; src.Add("table\\" + t + ".ini");
                 }
-                foreach (string t in LniTables) obj.Total += obj.TableOf(t).Count;
+                obj.CountTotal();
                 if (obj.Loaded || obj.StdCount > 0) res.Obj = obj;
                 res.ObjSource = src.Count > 0 ? "地图包里的 " + string.Join("、", src.ToArray()) : "";
                 obj.SourceNote = res.ObjSource;

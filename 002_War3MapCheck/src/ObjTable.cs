@@ -22,6 +22,9 @@ namespace War3MapCheck
         public string Error = "";
         public string SourceNote = "";
 
+        // 七张物编表的名字（lni 的 table\<名>.ini）
+        public static readonly string[] Kinds = { "unit", "ability", "item", "buff", "upgrade", "destructable", "doodad" };
+
         public Dictionary<string, ObjEntry> TableOf(string file)
         {
             switch (file)
@@ -73,16 +76,21 @@ namespace War3MapCheck
 
         public void LoadIniDir(string tdir)
         {
-            foreach (string kind in new[] { "unit", "ability", "item", "buff", "upgrade", "destructable", "doodad" })
+            foreach (string kind in Kinds)
             {
                 string p = Path.Combine(tdir, kind + ".ini");
                 if (!File.Exists(p)) continue;
                 try { ReadIni(Program.ReadSmart(p), TableOf(kind)); Loaded = true; }
                 catch (Exception ex) { Error += (Error.Length > 0 ? "；" : "") + kind + ".ini: " + ex.Message; }
             }
-            Total = 0;
-            foreach (string kind in new[] { "unit", "ability", "item", "buff", "upgrade", "destructable", "doodad" }) Total += TableOf(kind).Count;
+            CountTotal();
             if (Loaded) SourceNote = tdir;
+        }
+
+        public void CountTotal()
+        {
+            Total = 0;
+            foreach (string kind in Kinds) Total += TableOf(kind).Count;
         }
 
         // lni：[代码] 段；键 = 值；值是 "字符串"、数字、{ 多级列表 } 或 [=[ 多行 ]=]；-- 注释是下一个键的中文名

@@ -181,21 +181,7 @@ namespace War3MapCheck
             sb.Append("</div>\n");
         }
 
-        private static string J(string s)
-        {
-            var sb = new StringBuilder();
-            foreach (char c in s ?? "")
-            {
-                if (c == '\\') sb.Append("\\\\");
-                else if (c == '"') sb.Append("\\\"");
-                else if (c == '\n') sb.Append("\\n");
-                else if (c == '\r') continue;
-                else if (c == '\t') sb.Append("\\t");
-                else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else sb.Append(c);
-            }
-            return "\"" + sb + "\"";
-        }
+        private static string J(string s) { return "\"" + WebUi.JsNl(s ?? "") + "\""; }
 
         private static void JsonFinding(StringBuilder sb, Model m, Finding f, int idx, bool last)
         {

@@ -332,7 +332,7 @@ namespace War3MapCheck
         }
 
         // JSON 字符串转义：引号/反斜杠/控制字符都得转，不然一条说明里有引号就把 JSON 整个弄坏了
-        private static string JsNl(string t)
+        internal static string JsNl(string t)
         {
             // 整段 HTML 转义：换行保留为 \n，\r 去掉。
             StringBuilder sb = new StringBuilder();

@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace War3MapCheck.Tests
@@ -47,6 +52,28 @@ namespace War3MapCheck.Tests
             Assert.Contains(rows, r => r.Contains(",\"这一类只提供整图修复（一键优化）\",\"泄露\",\"Location 点 未销毁"));
             Assert.Equal(0, Proc.Run(Proc.Checker, "--导出结果 \"" + map + "\" --输出 \"" + html + "\"", out o, 300000));
             Assert.Contains("<td>Spawn</td>", File.ReadAllText(html));
+        }
+
+        [Fact]
+        public void Window_StartsEmptyAndOnlyFixableKeepsSingleRows()
+        {
+            string start = null, only = null, all = null;
+            var t = new Thread(() =>
+            {
+                var w = new 主窗口(null);
+                Func<string, object> 取 = n => typeof(主窗口).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w);
+                Func<string, int, string> 行 = (n, col) => string.Join(",", ((ListView)取(n)).Items.Cast<ListViewItem>().Select(i => i.SubItems[col].Text));
+                start = ((Label)取("_cnt")).Text + "|" + 行("_lvTrig", 0);
+                var single = new Finding { Title = "条件顺序逆序（贵条件排在便宜条件之前）：1 个 If" };
+                single.TriggerRefs.Add("Spawn");
+                ((List<Finding>)取("_findings")).AddRange(new[] { single, new Finding { Title = "全图条件顺序逆序合计 1 个 If" } });
+                ((CheckBox)取("_onlyFixable")).Checked = true; only = 行("_list", 1);
+                ((CheckBox)取("_onlyFixable")).Checked = false; all = 行("_list", 1);
+            });
+            t.SetApartmentState(ApartmentState.STA); t.Start(); t.Join();
+            Assert.Equal("显示 0 / 共 0 条（已豁免 0）|(全部触发器)", start);
+            Assert.Equal("单条", only);
+            Assert.Equal("单条,整图", all);
         }
 
         [Fact]

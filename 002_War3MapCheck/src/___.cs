@@ -202,7 +202,7 @@ namespace War3MapCheck
             }
         }
 
-        void 填列表默认() { }
+        void 填列表默认() { 填列表(); }
 
         void 开始分析()
         {
@@ -264,7 +264,7 @@ namespace War3MapCheck
                 if (kw.Length > 0 && !匹配关键词(f, kw)) continue;
                 // An empty string from 单条可行性 means the finding can be fixed on its own. A
                 // non-empty string is the reason it cannot.
-                if (_onlyFixable.Checked && 工具.单条可行性(f).Length <= 0) continue;
+                if (_onlyFixable.Checked && 工具.单条可行性(f).Length > 0) continue;
                 show.Add(f); _shown.Add(f);
             }
             // 清单排序：先按排序等级，再按严重度、类别、标题。

@@ -76,6 +76,63 @@ namespace War3MapCheck.Tests
             Assert.Equal("单条,整图", all);
         }
 
+        // 窗口里跑修复：忙时不再起第二件事；整图修复后复检的是工作副本；复检出错只报失败
+        [Fact]
+        public void Window_FixesWaitTheirTurnAndRecheckTheWorkingCopy()
+        {
+            string map = Map(), busyLog = null, log = null, status = null;
+            var dialogs = new List<string>(); var errors = new List<Exception>();
+            var fOpt = typeof(Optimizer).GetField("_ws", BindingFlags.NonPublic | BindingFlags.Static);
+            Optimizer.ExeDir = Proc.TestDir; Optimizer.OutDir = Proc.TempDir();
+            typeof(Optimizer).GetField("_reg", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            System.Environment.SetEnvironmentVariable("PATH", Proc.TestDir + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH"));
+            var t = new Thread(() =>
+            {
+                Application.ThreadException += (s, e) => errors.Add(e.Exception);
+                var w = new 主窗口(null);
+                Func<string, FieldInfo> 字段 = n => typeof(主窗口).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance);
+                Action<string, object[]> 调 = (n, a) => typeof(主窗口).GetMethod(n, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, a);
+                Func<bool> 忙 = () => (bool)字段("_busy").GetValue(w);
+                Action<Func<bool>> 等 = ok => { var sw = System.Diagnostics.Stopwatch.StartNew(); while (!ok() && sw.ElapsedMilliseconds < 200000) { Application.DoEvents(); Thread.Sleep(20); } };
+                // 弹出的对话框：整图优化选「补销毁」执行，其余（提示框）关掉
+                var tm = new System.Windows.Forms.Timer { Interval = 100 };
+                tm.Tick += (s, e) =>
+                {
+                    foreach (var d in Application.OpenForms.Cast<Form>().Where(x => x != w).ToList())
+                    {
+                        dialogs.Add(d.GetType().Name);
+                        var one = d as 一键优化弹窗;
+                        if (one != null) { one.选中Id = "fix_leaks"; one.DialogResult = DialogResult.OK; } else d.Close();
+                    }
+                };
+                w.Show(); tm.Start();
+                ((TextBox)字段("_map").GetValue(w)).Text = map;
+                var logBox = (TextBox)字段("_log").GetValue(w);
+                字段("_busy").SetValue(w, true);
+                调("一键优化_点了", new object[0]); 调("重置副本", new object[0]);
+                busyLog = string.Join(",", dialogs) + "|" + logBox.Text;
+                字段("_busy").SetValue(w, false);
+                调("一键优化_点了", new object[0]);
+                等(() => !忙() && logBox.Text.Contains("分析完成"));
+                log = logBox.Text;
+                // 复检那一刻分析出错（工作区里「复检」被一个文件占着）
+                string ws = Proc.TempDir(); File.WriteAllText(Path.Combine(ws, "复检"), "");
+                fOpt.SetValue(null, ws);
+                调("复检", new object[] { new Finding { Title = "Location 点 未销毁" } });
+                等(() => !忙());
+                status = ((Label)字段("_status").GetValue(w)).Text;
+                tm.Stop(); fOpt.SetValue(null, "");
+                调("开始分析", new object[] { null }); w.Close(); w.Dispose();   // 分析还没回来窗口就关了
+            });
+            t.SetApartmentState(ApartmentState.STA); t.Start(); t.Join();
+            Thread.Sleep(5000);
+            Assert.Empty(errors);
+            Assert.Equal("|", busyLog);                                       // 忙时整图优化、重置副本都不动
+            Assert.Contains("[fix_leaks]", log);
+            Assert.Contains("分析 " + 工具.工作副本路径(map) + System.Environment.NewLine, log);   // 整图修复后分析的是工作副本
+            Assert.StartsWith("复检失败：", status);
+        }
+
         [Fact]
         public void SingleFixability_FollowsTheFindingKind()
         {

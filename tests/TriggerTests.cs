@@ -132,6 +132,59 @@ namespace War3MapCheck.Tests
         }
 
         [Fact]
+        public void Ledger_ElseIfNestsInElseAndLastBlockStopsBeforeInitCustomTriggers()
+        {
+            var L = ("// Trigger: A\n" +
+                "function Trig_A_Actions takes nothing returns nothing\n" +
+                "    if ( x ) then\n" +
+                "        call KillUnit(u)\n" +
+                "    elseif ( y ) then\n" +
+                "        call RemoveUnit(u)\n" +
+                "    else\n" +
+                "        call ShowUnit(u, false)\n" +
+                "    endif\n" +
+                "    call ClearTextMessages()\n" +
+                "endfunction\n" +
+                "function InitCustomTriggers takes nothing returns nothing\n" +
+                "    call InitTrig_A()\n" +
+                "endfunction\n" +
+                "function main takes nothing returns nothing\n" +
+                "    call SetCameraBounds(0, 0, 0, 0, 0, 0, 0, 0)\n" +
+                "endfunction\n").Split('\n');
+            var acts = JLedger.Build(L, "t.j").Triggers.Single().Roots.Single(r => r.Label == "动作").Items;
+            Assert.Equal(new[] { "IfThenElseMultiple", "ClearTextMessages" }, acts.Select(e => e.Name));
+            var inner = acts[0].Children[2].Items.Single();                    // elseif = 否则里的如果
+            Assert.Equal("RemoveUnit", inner.Children[1].Items.Single().Name);
+            Assert.Equal("ShowUnit", inner.Children[2].Items.Single().Name);
+        }
+
+        // 「如果 局部变量 p = 1」里的派发点带门控；派发前把 p 设成常量，门控就不再成立
+        [Fact]
+        public void CallSites_DropTheGateOnceTheLocalIsSetToALiteral()
+        {
+            System.Func<string, object[], WtgEca> E = (n, a) =>
+            {
+                var e = new WtgEca { Name = n, Title = n == "OperatorCompareInteger" ? "整数比较" : n };
+                foreach (var x in a) e.Args.Add(x is string ? new WtgArg { Value = (string)x } : x);
+                return e;
+            };
+            System.Func<string, WtgEca> run = v => E("YDWEExecuteTriggerMultiple", new object[] { v, "notcondition" });
+            System.Func<string, WtgEca> set = v => E("YDWESetAnyTypeLocalVariable", new object[] { "integer", "p", v });
+            System.Func<WtgEca[], WtgEca> ifP = then =>
+            {
+                var e = E("IfThenElseMultiple", new object[0]);
+                e.Children.Add(new WtgEcaList { Label = "条件", Items = { E("OperatorCompareInteger", new object[] { E("YDWEGetAnyTypeLocalVariable", new object[] { "p" }), "OperatorEqualENE", "1" }) } });
+                e.Children.Add(new WtgEcaList { Label = "动作" }); e.Children[1].Items.AddRange(then);
+                e.Children.Add(new WtgEcaList { Label = "否则" });
+                return e;
+            };
+            var t = new WtgTrigger();
+            t.Roots.Add(new WtgEcaList { Label = "动作", Items = { ifP(new[] { run("gg_trg_B"), set("2"), run("gg_trg_C") }), set("1"), ifP(new[] { run("gg_trg_D") }) } });
+            typeof(WtgLoader).GetMethod("ExtractCalls", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { t });
+            Assert.Equal(new[] { "gg_trg_B:1", "gg_trg_C:0", "gg_trg_D:0" }, t.CallSites.Select(c => c.CalleeVar + ":" + c.Gates.Count));
+        }
+
+        [Fact]
         public void ObjTable_ReadsLniTablesNearTheScriptAndStandardNames()
         {
             string root = Project();

@@ -303,11 +303,9 @@ namespace War3MapCheck
                 }
                 else if (t.StartsWith("elseif", StringComparison.Ordinal))
                 {
-                    // An elseif without "then" on the same line sets pendingIf. The later "then"
-                    // line then pushes a new if#n.1 on top instead of bumping the sibling, and
-                    // that entry is not popped by the matching endif.
-                    if (t.EndsWith("then", StringComparison.Ordinal)) SlotIncBranch(stack);
-                    else pendingIf = true;
+                    // An elseif bumps the sibling branch at once, also when its condition goes on
+                    // over more lines before "then"; those lines then belong to the new branch.
+                    SlotIncBranch(stack);
                     result.Add(new List<string>(stack));
                 }
                 else if (t == "else" || t.StartsWith("else ", StringComparison.Ordinal))

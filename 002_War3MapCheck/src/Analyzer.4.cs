@@ -90,10 +90,8 @@ namespace War3MapCheck
                         int before = lm.Index - 1;
                         while (before >= 0 && body[before] == ' ') before--;
                         if (before >= 0 && body[before] == ',') continue;
-                        int ln = 0;
-                        // The reported line is found by text equality against the whole file. The
-                        // first identical line wins. The value stays 0 when no line matches.
-                        for (int j = 0; j < m.L.Length; j++) if (m.L[j] == body) { ln = j + 1; break; }
+                        // Body[li] is line fn.Start + 1 + li of the script.
+                        int ln = fn.Start + 1 + li;
                         reads.Add(new KeyValuePair<string, int>(k.ToUpperInvariant(), ln));
                     }
                 }
@@ -128,6 +126,7 @@ namespace War3MapCheck
                 if (danglingR.Count > 6) ev.AppendLine("    …（共 " + danglingR.Count + " 个）");
                 ev.AppendLine("实例（2026-09-18《终末圣典》）：SH_A1 的减抗公式读 `hero`，而该变量在本触发器里从头到尾没被赋值 → 减抗恒为 0.16（应为 0.16+0.02×等级）。");
                 ev.AppendLine("（只看「值被真正拿去做运算/比较/传 native」的读；把值原样拷到另一个槽的那种裸参数搬运不算。）");
+                LastDepth = 0;   // 直接对上的触发器，不带上一次 Attr 的深度
                 C.Add(Mk("崩图", "低危", "读取了从未写入的局部变量（悬空读 / 漏传参）：" + danglingR.Count + " 个槽",
                          m.Triggers.TryGetValue(dk, out TriggerInfo fnTrig) ? fnTrig : null, null, danglingR[0].Value,
                          ev.ToString(),
@@ -229,6 +228,7 @@ namespace War3MapCheck
                 foreach (var d in danglingW.Take(6)) ev.AppendLine("    " + d);
                 if (danglingW.Count > 6) ev.AppendLine("    …（共 " + danglingW.Count + " 个）");
                 ev.AppendLine("实例（2026-10-09《终末圣典》）：TY_ZX_CA1/*记录员*/ 先「发布命令(走路)」、后「设置(走路, 牧师0020)」→ 第一次命令发给空单位。");
+                LastDepth = 0;   // 直接对上的触发器，不带上一次 Attr 的深度
                 C.Add(Mk("崩图", "低危", "赋值顺序颠倒（先读后写）：" + danglingW.Count + " 个槽",
                          m.Triggers.TryGetValue(disp, out TriggerInfo fnTrig2) ? fnTrig2 : null, fn, fn.Start + 1, ev.ToString(),
                          "修法：把「局部变量 -- 设置」那句挪到第一次读取之前；或确认读取处本意用的就是该变量的旧值。"));

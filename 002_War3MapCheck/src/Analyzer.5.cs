@@ -276,11 +276,12 @@ namespace War3MapCheck
                     string tr = ln.Trim();
                     bool self = RX.GetLocalPlayer.IsMatch(ln);
                     if (RX.IfHead.IsMatch(tr) || RX.ElseIfHead.IsMatch(tr)) {
-                        // An elseif closes the previous branch's layer before pushing its own. "if
-                        // local … elseif x" therefore stops counting as local for the elseif
-                        // branch.
-                        if (RX.ElseIfHead.IsMatch(tr) && st.Count > 0 && st.Pop()) act--;
-                        bool cur = self; st.Push(cur); if (cur) act++;
+                        // An elseif closes the previous branch's layer before pushing its own. Like an
+                        // else, it only runs where the earlier conditions failed, so after "if
+                        // local" the elseif branch still counts as local.
+                        bool prev = false;
+                        if (RX.ElseIfHead.IsMatch(tr) && st.Count > 0 && (prev = st.Pop())) act--;
+                        bool cur = self || prev; st.Push(cur); if (cur) act++;
                         // For a local-player condition line, a state change on that same line is
                         // recorded. A non-local condition is checked for unsynced getters instead;
                         // a line never goes into both lists.

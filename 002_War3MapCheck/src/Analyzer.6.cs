@@ -338,7 +338,8 @@ namespace War3MapCheck
                 x.TriggerVar = ti.Var;
                 x.TriggerKey = ti.Key;
                 // LastDepth is whatever the most recent one-argument Attr call stored, so Attr
-                // must run just before Mk for the depth marker to fit this finding.
+                // must run just before Mk for the depth marker to fit this finding. Callers that
+                // look the trigger up directly set it to 0 first.
                 if (LastDepth >= 2) x.TriggerKey += "（间接关联，仅供定位参考）";
                 x.Events = Join(ti.Events);
             }
@@ -523,6 +524,7 @@ namespace War3MapCheck
                 if (count > samples.Count) sb.AppendLine("    …（本触发器共 " + count + " 个 If 需要重排）");
                 sb.AppendLine("重排不改语义（条件是纯查询 + and 短路），可整块搬迁；工具：`wtg触发器优化\\reorder_conditions.py`。");
                 TriggerInfo ti;
+                LastDepth = 0;   // 直接对上的触发器，不带上一次 Attr 的深度
                 Finding x = Mk("卡顿", "提示", "条件顺序逆序（贵条件排在便宜条件之前）：" + count + " 个 If",
                                m.Triggers.TryGetValue(trigVar, out ti) ? ti : null, fn, firstLine, sb.ToString(),
                                "把同一 If 里「便宜且选择性强的条件」挪到前面（顺序重排，行为等价）。");

@@ -91,6 +91,7 @@ namespace War3MapCheck
                 if (pairs.Count > 8) desc.AppendLine("    …（共 " + pairs.Count + " 处）");
                 desc.AppendLine("注：马甲单位「创建→施法→删除」因为中间会用到它，不会命中这条；这里只报「压根没用过就删」。");
                 string trig = tid;
+                LastDepth = 0;   // 直接对上的触发器，不带上一次 Attr 的深度
                 list.Add(Mk("卡顿", "提示",
                     "同帧「建完即删」（建了没用就销毁）：" + pairs.Count + " 处",
                     m.Triggers.TryGetValue(trig, out TriggerInfo ti) ? ti : null, f, line, desc.ToString(),

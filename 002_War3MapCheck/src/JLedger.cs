@@ -13,15 +13,19 @@ namespace War3MapCheck
             if (s == null) return outv;
             List<String> parts = new List<String>();
             Int32 depth = 0, start = 0;
+            Boolean inStr = false;
             for (Int32 i = 0; i < s.Length; i++)
             {
                 Char c = s[i];
-                if (c == '(') depth++;
+                // Inside a string literal (with its backslash escapes) nothing counts.
+                if (inStr) { if (c == '\\') i++; else if (c == '"') inStr = false; }
+                else if (c == '"') inStr = true;
+                else if (c == '(') depth++;
                 else if (c == ')') depth--;
                 else if (c == ',' && depth == 0)
                 {
-                    // Splits only on commas outside parentheses, so "f(a,b),c" gives two parts.
-                    // Commas inside string literals are still split on.
+                    // Splits only on commas outside parentheses and string literals, so
+                    // "f(a,b),c" and "\"a,b\",c" give two parts each.
                     parts.Add(s.Substring(start, i - start));
                     start = i + 1;
                 }
@@ -37,7 +41,7 @@ namespace War3MapCheck
                 // An argument that is a whole call, such as "Foo(x)", becomes a nested item of its
                 // own. Keywords that look like calls, such as "not(...)", stay plain text.
                 if (cm.Success && !KW.Contains(cm.Groups[1].Value))
-                    outv.Add(MkEca(typeKey, cm.Groups[1].Value, ParseArgs(StripParen(cm.Groups[2].Value), "call")));
+                    outv.Add(MkEca(typeKey, cm.Groups[1].Value, ParseArgs(cm.Groups[2].Value, "call")));
                 else
                 {
                     WtgArg a = new WtgArg();
@@ -127,10 +131,14 @@ namespace War3MapCheck
                 for (Int32 ti = 0; ti < hdrLine.Count; ti++)
                 {
                     Int32 start = hdrLine[ti];
-                    // Each trigger block runs from its "// Trigger:" header up to the next header,
-                    // or to the end of the file for the last one, so any code after the final
-                    // header is counted as part of the last trigger.
+                    // Each trigger block runs from its "// Trigger:" header up to the next header.
+                    // The last one stops at the generated InitCustomTriggers or at a "//****"
+                    // section banner, so the registration, player setup and main functions after
+                    // the final trigger are not counted as part of it.
                     Int32 end = (ti + 1 < hdrLine.Count) ? hdrLine[ti + 1] : lines.Length;
+                    if (ti + 1 == hdrLine.Count)
+                        for (Int32 j = start + 1; j < end; j++)
+                            if (lines[j].StartsWith("function InitCustomTriggers", StringComparison.Ordinal) || lines[j].StartsWith("//*****", StringComparison.Ordinal)) { end = j; break; }
 
                     HashSet<String> conds = new HashSet<String>(StringComparer.Ordinal);
                     // Collects the names of functions passed to TriggerAdd(Action|Condition) on
@@ -177,10 +185,13 @@ namespace War3MapCheck
 
                     // ctx is a stack of the action lists that new items go into. Its bottom entry
                     // is always actLists. Each if pushes its then-list, else swaps the top for the
-                    // else-list, and endif pops.
+                    // else-list, and endif pops. An elseif is an else holding a nested if, so it
+                    // swaps to the else-list, pushes the nested if, and is recorded in elseIfs so
+                    // that the one endif pops it together with the if it hangs on.
                     List<WtgEcaList> ctx = new List<WtgEcaList>();
                     ctx.Add(actLists);
                     List<WtgEca> branchStack = new List<WtgEca>();
+                    HashSet<WtgEca> elseIfs = new HashSet<WtgEca>();
                     Func<List<WtgEca>> cur = delegate () { return ctx[ctx.Count - 1].Items; };
 
                     for (Int32 j = start; j < end; j++)
@@ -238,6 +249,8 @@ namespace War3MapCheck
                         if (ifHead.Success)
                         {
                             String cond = ifHead.Groups[1].Value;
+                            Boolean isElseIf = ln.TrimStart().StartsWith("elseif", StringComparison.Ordinal) && branchStack.Count > 0;
+                            if (isElseIf) { ctx.RemoveAt(ctx.Count - 1); ctx.Add(branchStack[branchStack.Count - 1].Children[2]); }
                             // Marks the next ydl_trigger execute as "检查条件". The flag stays set
                             // until a TriggerExecute or YDWEExecuteTriggerMultiple on ydl_trigger
                             // clears it.
@@ -267,6 +280,7 @@ namespace War3MapCheck
                             cur().Add(ifeca);
                             branchStack.Add(ifeca);
                             ctx.Add(thenL);
+                            if (isElseIf) elseIfs.Add(ifeca);
                             continue;
                         }
                         String st = ln.Trim();
@@ -284,10 +298,12 @@ namespace War3MapCheck
                         }
                         if (st == "endif")
                         {
-                            if (branchStack.Count > 0)
+                            while (branchStack.Count > 0)
                             {
+                                WtgEca ie = branchStack[branchStack.Count - 1];
                                 ctx.RemoveAt(ctx.Count - 1);
                                 branchStack.RemoveAt(branchStack.Count - 1);
+                                if (!elseIfs.Remove(ie)) break;
                             }
                             continue;
                         }
@@ -310,7 +326,7 @@ namespace War3MapCheck
                             Match cmm = ReCallOnly.Match(StripParen(rhs));
                             if (cmm.Success && !KW.Contains(cmm.Groups[1].Value))
                             {
-                                WtgEca inner = MkEca("action", cmm.Groups[1].Value, ParseArgs(StripParen(cmm.Groups[2].Value), "call"));
+                                WtgEca inner = MkEca("action", cmm.Groups[1].Value, ParseArgs(cmm.Groups[2].Value, "call"));
                                 WtgEca setv = MkEca("action", "SetVariable", null);
                                 WtgArg va = new WtgArg();
                                 va.Kind = 0;
@@ -493,9 +509,13 @@ namespace War3MapCheck
         private static String GrabArgs(String line, Int32 p)
         {
             Int32 depth = 0;
+            Boolean inStr = false;
             for (Int32 k = p; k < line.Length; k++)
             {
-                if (line[k] == '(') depth++;
+                // Parentheses inside a string literal do not count.
+                if (inStr) { if (line[k] == '\\') k++; else if (line[k] == '"') inStr = false; }
+                else if (line[k] == '"') inStr = true;
+                else if (line[k] == '(') depth++;
                 else if (line[k] == ')') { depth--; if (depth == 0) return line.Substring(p + 1, k - p - 1); }
             }
             return line.Substring(Math.Min(p + 1, line.Length));

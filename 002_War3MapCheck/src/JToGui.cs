@@ -250,10 +250,10 @@ namespace War3MapCheck
             if (s.StartsWith("endfunction", StringComparison.Ordinal)) return "";
             if (s.StartsWith("endglobals", StringComparison.Ordinal)) return "";
             if (s.StartsWith("endif", StringComparison.Ordinal)) return "结束如果";
-            // The prefix checks are ordinal and not whole-word, so any line beginning with "else",
-            // including "elseif", returns the else label. "endif" and "endloop" are tested before
-            // "else" and "loop" so those forms are not taken by the shorter prefix.
-            if (s.StartsWith("else", StringComparison.Ordinal)) return "否则 - 动作";
+            // The prefix checks are ordinal and not whole-word. "elseif" is left to the condition
+            // head below, and "endif" and "endloop" are tested before "else" and "loop" so those
+            // forms are not taken by the shorter prefix.
+            if (s.StartsWith("else", StringComparison.Ordinal) && !s.StartsWith("elseif", StringComparison.Ordinal)) return "否则 - 动作";
             if (s.StartsWith("endloop", StringComparison.Ordinal)) return "结束循环";
             if (s.StartsWith("loop", StringComparison.Ordinal)) return "循环 - 动作";
             if (s.StartsWith("exitwhen", StringComparison.Ordinal)) return "当…即退出循环";
@@ -468,9 +468,13 @@ namespace War3MapCheck
         {
             var outp = new List<string>();
             int depth = 0, start = 0;
+            bool inStr = false;
             for (int k = 0; k < s.Length; k++)
             {
                 char c = s[k];
+                // Commas and parentheses inside a string literal do not count.
+                if (inStr) { if (c == '\\') k++; else if (c == '"') inStr = false; continue; }
+                if (c == '"') { inStr = true; continue; }
                 if (c == '(') { depth++; continue; }
                 if (c == ')') { depth--; continue; }
                 if (c == ',' && depth == 0) { outp.Add(s.Substring(start, k - start)); start = k + 1; }

@@ -121,9 +121,9 @@ namespace War3MapCheck
             if (_paused && !force) return;
             var s = Program.ClipGet();
             if (s.Length == 0) return;
-            // _lastClip is updated even when the text is not JASS, so a forced poll of an
-            // unchanged clipboard also returns here and does nothing.
-            if (s == _lastClip) return;           // 不处理同一份（否则你复制同一段会反复窗体）
+            // _lastClip is updated even when the text is not JASS. Only a forced poll (menu item
+            // or double-click) translates an unchanged clipboard again.
+            if (s == _lastClip && !force) return;           // 不处理同一份（否则你复制同一段会反复窗体）
             _lastClip = s;
             if (!LooksLikeJass(s)) return;
             ShowTranslation("剪贴板", s);

@@ -101,10 +101,10 @@ namespace War3MapCheck
             return list;
         }
         /// <summary>
-        /// Only three escapes are undone: \n, \" and \\. Any other escape stays in the text as
-        /// written.
+        /// Only three escapes are undone: \n, \" and \\, in one pass, so an escaped backslash
+        /// before an n stays a backslash and an n. Any other escape stays in the text as written.
         /// </summary>
-        static string Un(string s) { return s.Replace("\\n", "\n").Replace("\\\"", "\"").Replace("\\\\", "\\"); }
+        static string Un(string s) { return Regex.Replace(s, "\\\\([n\"\\\\])", x => x.Groups[1].Value == "n" ? "\n" : x.Groups[1].Value); }
         // 先认 exe 旁边的本程序，再退回当前入口程序集
         public static string ExeSelf()
         {
@@ -197,9 +197,10 @@ namespace War3MapCheck
                 // Each op string must match the optGo calls emitted in PrescribeHtml.
                 if (op == "opt_prescribe") return WebUi.OkWith("处方已生成", PrescribeHtml());
                 if (op == "opt_take") return Take(Get(f, "fixer"));
-                // A recheck targets the last successfully fixed copy. Before any fix has
-                // succeeded, it targets the original map.
-                if (op == "opt_recheck") return Recheck(_lastMade.Length > 0 ? _lastMade : Target);
+                // A recheck targets the last successfully fixed copy of this map. Before any fix
+                // has succeeded on it, it targets the original map.
+                string made;
+                if (op == "opt_recheck") return Recheck(_lastMade.TryGetValue(Target, out made) ? made : Target);
                 if (op == "opt_open") return OpenWs();
                 if (op == "opt_window")
                 {
@@ -343,7 +344,8 @@ namespace War3MapCheck
         public static string Workspace { get { return WsRoot(); } }
 
         // ---------- 工序二：拿药（改副本） ----------
-        static string _lastMade = "";
+        static readonly Dictionary<string, string> _lastMade = new Dictionary<string, string>(StringComparer.Ordinal);
+        static readonly Dictionary<string, string> _copies = new Dictionary<string, string>(StringComparer.Ordinal);
         static WebResult Take(string fixerId)
         {
             Fixer x = null;
@@ -359,12 +361,21 @@ namespace War3MapCheck
             // Verify reads _base, so the baseline must exist before the copy is changed.
             EnsureBase();   // 拿药必须带「改之前」的表格
             string ws = WsRoot(); Directory.CreateDirectory(Path.Combine(ws, "已拿药"));
-            string dst = Path.Combine(Path.Combine(ws, "已拿药"), Path.GetFileName(Target));
+            string dst;
+            if (!_copies.TryGetValue(Target, out dst))
+            {
+                dst = Path.Combine(Path.Combine(ws, "已拿药"), Path.GetFileName(Target));
+                // Another map of the same file name keeps its own copy: this one goes into a
+                // numbered folder.
+                for (int n = 2; _copies.ContainsValue(dst); n++) dst = Path.Combine(ws, "已拿药", n.ToString(), Path.GetFileName(Target));
+                Directory.CreateDirectory(Path.GetDirectoryName(dst));
+                _copies[Target] = dst;
+            }
 
             var sb = new StringBuilder();
             sb.Append("<div class=\"opt-head\"><p class=\"opt-note\">修复器 <b>" + WebUi.Esc(x.Name) + "</b>（" + WebUi.Esc(x.Id) + "）</p>");
-            // An existing copy is reused rather than replaced. Fixes run in the same session
-            // therefore build up on one file.
+            // An existing copy is reused rather than replaced. Fixes run on one map in the same
+            // session therefore build up on one file.
             if (!File.Exists(dst))
             {
                 long sz = new FileInfo(Target).Length;
@@ -390,7 +401,7 @@ namespace War3MapCheck
             }
             // This is recorded only after a zero exit code, so a failed tool does not change the
             // recheck target.
-            _lastMade = dst;
+            _lastMade[Target] = dst;
             sb.Append(Verify(dst));
             return WebUi.OkWith("拿药完成，已复检", sb.ToString());
         }

@@ -372,11 +372,11 @@ namespace War3MapCheck
         // 从一段 JSON 文本里取字符串字段（只认 "key": "..." 写法）并还原转义
         private static string JsonField(string chunk, string key)
         {
-            // Only the compact "key": "value" form is matched. Unescaping runs in a fixed order,
-            // and "\\\\" is replaced last.
+            // Only the compact "key": "value" form is matched. Escapes are undone in one pass,
+            // so an escaped backslash before an n, r or t stays a backslash and that letter.
             var m = Regex.Match(chunk, "\"" + key + "\": \"((?:[^\"\\\\]|\\\\.)*)\"");
             if (!m.Success) return "";
-            return m.Groups[1].Value.Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\t", "\t").Replace("\\\"", "\"").Replace("\\\\", "\\");
+            return Regex.Replace(m.Groups[1].Value, "\\\\([nrt\"\\\\])", x => x.Groups[1].Value == "n" ? "\n" : x.Groups[1].Value == "r" ? "\r" : x.Groups[1].Value == "t" ? "\t" : x.Groups[1].Value);
         }
 
         // 去掉 HTML 标签，只留文字（标签结束处补一个空格）
@@ -1088,6 +1088,8 @@ namespace War3MapCheck
                 if (m.Wtg == null) { var jw = JLedger.Build(m.L, jpath); if (jw != null && jw.Ok) m.Wtg = jw; }
                 m.Bridge = TriggerBridge.Build(m.L, m.Wtg);
                 note = jpath + "（触发器 " + (m.Wtg != null ? m.Wtg.Triggers.Count : 0) + " 个，桥接对上 " + (m.Bridge != null ? m.Bridge.Matched : 0) + "）";
+                // 没保留的解包目录用完清理（模型已全部读进内存），同 RunMap
+                if (pack != null && !pack.Kept) { try { Directory.Delete(pack.UnpackDir, true); } catch { } }
                 return m;
             }
             catch (Exception e) { note = "建上下文失败：" + e.Message; return null; }
@@ -1333,7 +1335,9 @@ namespace War3MapCheck
                     try { File.WriteAllText(reportPath, doc, new UTF8Encoding(true)); } catch { }
                     return doc;
                 };
-                ses.Optimize = delegate(System.Collections.Generic.Dictionary<string, string> q) { return Optimizer.Handle(q); };
+                // The optimizer state is shared by every report of this run, so each page's
+                // request first points it back at its own map and findings.
+                ses.Optimize = delegate(System.Collections.Generic.Dictionary<string, string> q) { Optimizer.Target = srcMap; Optimizer.SetBase(new List<Finding>(allFound), srcMap); return Optimizer.Handle(q); };
                 ses.AddExempt = (cardIdx, reason) =>
                 {
                     // "!none" comes from --无豁免. In that mode the page may not write to any

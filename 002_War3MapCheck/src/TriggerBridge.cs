@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace War3MapCheck
 {
     // J 脚本的触发器块（// Trigger: 段）↔ 编辑器（wtg）里的触发器。
-    // 一段从它的 // Trigger: 行到下一个 // Trigger: 行（或 WE 的 //**** 分节横线）之前。
+    // 一段从它的 // Trigger: 行到下一个 // Trigger: 行（或 WE 的 //**** 分节横线、InitCustomTriggers）之前。
     internal class TriggerBridge
     {
         public class Section
@@ -35,7 +35,7 @@ namespace War3MapCheck
             for (int i = 0; i < L.Length; i++)
             {
                 var h = HeaderRx.Match(L[i]);
-                if (h.Success || (cur != null && BannerRx.IsMatch(L[i])))
+                if (h.Success || (cur != null && (BannerRx.IsMatch(L[i]) || L[i].StartsWith("function InitCustomTriggers", StringComparison.Ordinal))))
                 {
                     if (cur != null) { cur.End = i; b.Sections.Add(cur); cur = null; }
                     if (h.Success) cur = new Section { Header = h.Groups[1].Value, Start = i + 1 };

@@ -222,10 +222,10 @@ namespace War3MapCheck
 
             if (method == "GET" && pathOnly.StartsWith("/r/", StringComparison.Ordinal))
             {
-                int idx = -1;
-                // "/r/3/" gives "3". A trailing path such as "/r/3/x" fails TryParse, leaves idx
-                // at 0, and so shows report 0 rather than 404.
-                int.TryParse(pathOnly.Substring(3).TrimEnd('/'), out idx);
+                int idx;
+                // "/r/3/" gives "3". A trailing path such as "/r/3/x" fails TryParse and gets a
+                // 404.
+                if (!int.TryParse(pathOnly.Substring(3).TrimEnd('/'), out idx)) idx = -1;
                 WebSession s = null;
                 lock (Sync) { if (idx >= 0 && idx < Sess.Count) { s = Sess[idx]; } }
                 if (s == null) { SendText(c, "404 Not Found", "text/plain; charset=utf-8", "报告不存在"); return; }

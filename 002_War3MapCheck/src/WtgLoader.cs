@@ -687,7 +687,8 @@ namespace War3MapCheck
             try { d = Get(e.TypeKey, e.Name); } catch { }
             string tpl = d == null ? "" : (d.Template ?? "");
             string cat = d == null ? "" : 分类前缀(d.Category);
-            if (tpl.Length == 0 || e.Args.Count == 0) return pre + cat + EcaText(e);
+            // EcaText writes its own disabled tag, which pre already holds.
+            if (tpl.Length == 0 || e.Args.Count == 0) return pre + cat + EcaText(e).Substring(pre.Length);
             return pre + cat + 填模板(tpl, e.Args, ctx);
         }
 
@@ -760,7 +761,8 @@ namespace War3MapCheck
                 // examined.
                 if (cl.Label != "动作") continue;
                 var state = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (var e in cl.Items) WalkCall(e, t, new List<WtgGate>(), state, 0);
+                // Walked as a plain group, so assignments at the top level are recorded too.
+                WalkCall(new WtgEca { Children = { cl } }, t, new List<WtgGate>(), state, 0);
             }
         }
 
@@ -828,11 +830,11 @@ namespace War3MapCheck
                 {
                     if (cl.Label == "条件") continue;
                     bool isElse = cl.Label == "否则";
-                    var st = new Dictionary<string, string>(state);
-                    // The else branch gets the outer gates, not the negated ones. Each branch gets
-                    // its own copy of the state, so assignments in one branch are not seen in
-                    // another.
-                    foreach (var c in cl.Items) WalkCall(c, t, isElse ? gates : inner, st, depth + 1);
+                    // The else branch gets the outer gates, not the negated ones. Each branch is
+                    // walked as a plain group of its own, so it gets its own copy of the state and
+                    // records its assignments for the calls after them, and assignments in one
+                    // branch are not seen in another.
+                    WalkCall(new WtgEca { Children = { cl } }, t, isElse ? gates : inner, state, depth + 1);
                 }
                 return;
             }

@@ -204,12 +204,13 @@ namespace War3MapCheck
 
         void 填列表默认() { 填列表(); }
 
-        void 开始分析()
+        void 开始分析(string 目标 = null)
         {
-            // _busy is also set during a single-finding fix, so a new analysis cannot start while
-            // the working copy is being written.
+            // _busy is also set during a fix, so a new analysis cannot start while the working
+            // copy is being written. 目标 is the map to analyse; null means the map in the path
+            // box.
             if (_busy) return;
-            var map = _map.Text;
+            var map = 目标 ?? _map.Text;
             if (!File.Exists(map)) { MessageBox.Show(this, "地图不存在：" + map, "提示"); return; }
             _busy = true; _btnAnalyze.Enabled = false;
             _status.Text = "分析中…（约 1 分钟，和检查器同一套判定）";
@@ -224,7 +225,8 @@ namespace War3MapCheck
                 // still resets _busy and shows a count of 0.
                 try { r = 工具.分析(map, out err); }
                 catch (Exception e) { err = e.Message; }
-                BeginInvoke(new Action(() =>
+                // As in 后台跑, the result is dropped when the window has been closed meanwhile.
+                try { BeginInvoke(new Action(() =>
                 {
                     _findings = r;
                     _busy = false; _btnAnalyze.Enabled = true;
@@ -234,7 +236,7 @@ namespace War3MapCheck
                     if (err.Length > 0) _log.AppendText(err + Environment.NewLine);
                     _log.AppendText("分析完成：" + r.Count + " 条" + Environment.NewLine);
                     填列表();
-                }));
+                })); } catch { }
             });
         }
 
@@ -470,7 +472,7 @@ namespace War3MapCheck
             s.AppendLine("严重度,优化,类别,标题,编辑器触发器,涉及触发器数,证据,建议");
             foreach (var f in rows)
                 s.AppendLine(string.Join(",", CSV格(f.Severity), CSV格(工具.单条可行性(f)), CSV格(f.Category), CSV格(f.Title),
-                    (工具.触发器名(f).IndexOf(',') >= 0) ? CSV格(工具.触发器名(f)) : 工具.触发器名(f),
+                    (工具.触发器名(f).IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0) ? CSV格(工具.触发器名(f)) : 工具.触发器名(f),
                     f.TriggerRefs.Count.ToString(), CSV格(f.Evidence), CSV格(f.Advice)));
             return s.ToString();
         }
@@ -677,6 +679,7 @@ namespace War3MapCheck
 
         void 优化这一条_点了()
         {
+            if (_busy) return;
             var f = 选中();
             if (f == null) { MessageBox.Show(this, "先在列表里选一条结论", "提示"); return; }
             var fixable = 工具.单条可行性(f);
@@ -717,7 +720,7 @@ namespace War3MapCheck
             {
                 if (f2.ShowDialog(this) != DialogResult.OK) return;
             }
-            // _busy blocks a new analysis until the fix callback clears it.
+            // _busy blocks a new analysis or fix until the fix callback clears it.
             _busy = true; _btnFixOne.Enabled = false;
             _log.AppendText("---- 只优化这一条 ----" + Environment.NewLine);
             后台跑(() =>
@@ -799,6 +802,8 @@ namespace War3MapCheck
 
         void 一键优化_点了()
         {
+            // Like 开始分析: no second job on the working copy while one is running.
+            if (_busy) return;
             var map = _map.Text;
             if (!File.Exists(map)) { MessageBox.Show(this, "先选地图并分析", "提示"); return; }
             string sel;
@@ -823,9 +828,9 @@ namespace War3MapCheck
                 _log.AppendText((string)r[1] + Environment.NewLine);
                 _busy = false; _btnFixAll.Enabled = true;
                 MessageBox.Show(this, (bool)r[0] ? "跑完了（改在工作副本上）" : "没跑成，看日志", (bool)r[0] ? "完成" : "失败");
-                // After a whole-map run, the map in the path box is re-analysed so the list
-                // reflects the new state.
-                if ((bool)r[0]) 开始分析();
+                // After a whole-map run, the working copy is analysed so the list reflects the
+                // new state.
+                if ((bool)r[0]) 开始分析(工具.工作副本路径(map));
             });
         }
 
@@ -833,10 +838,14 @@ namespace War3MapCheck
         {
             var ws = 工具.工作副本(_map.Text, false);
             _status.Text = "复检中…（重新分析工作副本）";
+            _busy = true;
             后台跑(() => { string err; var r = 工具.分析(ws, out err); return new object[] { r, err }; }, o =>
             {
                 var r = (object[])o;
-                var list = (System.Collections.Generic.List<Finding>)r[0]; var err = (string)r[1];
+                _busy = false;
+                var list = r[0] as System.Collections.Generic.List<Finding>; var err = (string)r[1];
+                // 后台跑 hands back { false, message } when the analysis threw.
+                if (list == null) { _status.Text = "复检失败：" + err; _log.AppendText("复检（工作副本）失败：" + err + Environment.NewLine); return; }
                 bool 残 = false;
                 // Presence is decided by exact title equality. Summary findings or repeated
                 // findings with the same title still count as remaining.
@@ -862,7 +871,7 @@ namespace War3MapCheck
         void 重置副本()
         {
             var map = _map.Text;
-            if (!File.Exists(map)) return;
+            if (_busy || !File.Exists(map)) return;
             if (MessageBox.Show(this, "用原图覆盖工作副本（丢弃副本上已经做过的改动）？", "确认", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             // Passing true overwrites the working copy from the original map. Earlier fixes on the
             // copy are lost.

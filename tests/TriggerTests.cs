@@ -156,6 +156,7 @@ namespace War3MapCheck.Tests
             var inner = acts[0].Children[2].Items.Single();                    // elseif = 否则里的如果
             Assert.Equal("RemoveUnit", inner.Children[1].Items.Single().Name);
             Assert.Equal("ShowUnit", inner.Children[2].Items.Single().Name);
+            Assert.Null(TriggerBridge.Build(L, null).OfFunc("InitCustomTriggers"));   // 桥接的触发器块也在这里收尾
         }
 
         // 「如果 局部变量 p = 1」里的派发点带门控；派发前把 p 设成常量，门控就不再成立

@@ -132,7 +132,7 @@ namespace War3MapCheck
                 {
                     Int32 start = hdrLine[ti];
                     // Each trigger block runs from its "// Trigger:" header up to the next header.
-                    // The last one stops at the generated InitCustomTriggers or at a "//****"
+                    // The last one stops at the generated InitCustomTriggers or at a "//*****"
                     // section banner, so the registration, player setup and main functions after
                     // the final trigger are not counted as part of it.
                     Int32 end = (ti + 1 < hdrLine.Count) ? hdrLine[ti + 1] : lines.Length;

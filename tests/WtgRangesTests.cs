@@ -8,7 +8,7 @@ namespace War3MapCheck.Tests
 {
     public class WtgRangesTests
     {
-        static string Exe { get { return Path.Combine(Proc.Repo, "001_War3MapCheck", "bin", "Debug", "WtgRanges.exe"); } }
+        static string Exe { get { return Path.Combine(Proc.Repo, "WtgRanges", "bin", "Debug", "WtgRanges.exe"); } }
 
         [Fact]
         public void Ranges_PointAtEachRecordInTheWtg()

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 namespace War3MapCheck
 {
     // ========================================================================
-    //  MapCheck_Analyzer —— “缺陷探测” 类规则（悬空读 / 先读后写 / 死表达式 / 缩放 0 / 特效泄露）
+    //  “缺陷探测” 类规则（悬空读 / 先读后写 / 死表达式 / 缩放 0 / 特效泄露）
     //  CheckCrash4 依次跑 4 条规则。
     // ========================================================================
     internal static partial class Analyzer

@@ -68,25 +68,25 @@ namespace War3MapCheck
 			{
 				this.打开下载页();
 			};
-			Button button = new Button();
-			button.Text = "重新检查";
-			button.Bounds = new System.Drawing.Rectangle(140, 8, 100, 30);
-			button.Click += delegate(object s, EventArgs e)
+			Button btnRecheck = new Button();
+			btnRecheck.Text = "重新检查";
+			btnRecheck.Bounds = new System.Drawing.Rectangle(140, 8, 100, 30);
+			btnRecheck.Click += delegate(object s, EventArgs e)
 			{
 				this.填();
 			};
-			Button button2 = new Button();
-			button2.Text = "关闭";
-			button2.Bounds = new System.Drawing.Rectangle(870, 8, 100, 30);
-			button2.DialogResult = DialogResult.OK;
+			Button btnClose = new Button();
+			btnClose.Text = "关闭";
+			btnClose.Bounds = new System.Drawing.Rectangle(870, 8, 100, 30);
+			btnClose.DialogResult = DialogResult.OK;
 			panel.Controls.AddRange(new System.Windows.Forms.Control[]
 			{
 				this._open,
-				button,
-				button2
+				btnRecheck,
+				btnClose
 			});
-			this.AcceptButton = button2;
-			this.CancelButton = button2;
+			this.AcceptButton = btnClose;
+			this.CancelButton = btnClose;
 			base.Controls.Add(this._detail);
 			base.Controls.Add(panel);
 			base.Controls.Add(this._lv);
@@ -174,11 +174,10 @@ namespace War3MapCheck
 				// UseShellExecute hands the page address to the shell, so it opens in the default
 				// handler instead of being run as an executable path. Any failure is swallowed,
 				// and the dialog stays usable.
-				ProcessStartInfo startInfo = new ProcessStartInfo(依赖项.下载页)
+				Process.Start(new ProcessStartInfo(依赖项.下载页)
 				{
 					UseShellExecute = true
-				};
-				Process.Start(startInfo);
+				});
 			}
 			catch
 			{
@@ -196,7 +195,7 @@ namespace War3MapCheck
 
 	internal class 选目标弹窗 : UiForm
 	{
-		public 选目标弹窗(List<string> cs)
+		public 选目标弹窗(List<string> names)
 		{
 			this.Text = "选一个目标（只改指向它的派发点：无视条件 → 检查条件）";
 			this.Font = new Font("Microsoft YaHei", 9f);
@@ -207,7 +206,7 @@ namespace War3MapCheck
 				Dock = DockStyle.Fill,
 				IntegralHeight = false
 			};
-			foreach (string item in cs)
+			foreach (string item in names)
 			{
 				listBox.Items.Add(item);
 			}
@@ -224,27 +223,27 @@ namespace War3MapCheck
 			panel.Dock = DockStyle.Bottom;
 			panel.Height = 44;
 			panel.Padding = new System.Windows.Forms.Padding(10);
-			Button button = new Button();
-			button.Text = "就这个";
-			button.Bounds = new System.Drawing.Rectangle(330, 8, 100, 28);
-			button.Click += delegate(object s, EventArgs e)
+			Button btnOk = new Button();
+			btnOk.Text = "就这个";
+			btnOk.Bounds = new System.Drawing.Rectangle(330, 8, 100, 28);
+			btnOk.Click += delegate(object s, EventArgs e)
 			{
 				this.确认(listBox);
 			};
-			Button button2 = new Button();
-			button2.Text = "取消";
-			button2.Bounds = new System.Drawing.Rectangle(440, 8, 100, 28);
-			button2.DialogResult = DialogResult.Cancel;
+			Button btnCancel = new Button();
+			btnCancel.Text = "取消";
+			btnCancel.Bounds = new System.Drawing.Rectangle(440, 8, 100, 28);
+			btnCancel.DialogResult = DialogResult.Cancel;
 			panel.Controls.AddRange(new System.Windows.Forms.Control[]
 			{
-				button,
-				button2
+				btnOk,
+				btnCancel
 			});
 			listBox.DoubleClick += delegate(object s, EventArgs e)
 			{
 				this.确认(listBox);
 			};
-			this.CancelButton = button2;
+			this.CancelButton = btnCancel;
 			base.Controls.Add(listBox);
 			base.Controls.Add(panel);
 			base.Controls.Add(label);
@@ -281,20 +280,20 @@ namespace War3MapCheck
 			this.MaximizeBox = false;
 			// If the fixer registry throws, the dialog still opens. Every finding then falls into
 			// the advice-only groups below.
-			List<Optimizer.Fixer> list = new List<Optimizer.Fixer>();
+			List<Optimizer.Fixer> fixers = new List<Optimizer.Fixer>();
 			try
 			{
-				list.AddRange(Optimizer.Registry());
+				fixers.AddRange(Optimizer.Registry());
 			}
 			catch
 			{
 			}
-			// hashSet collects every finding that at least one listed fixer matches. Findings left
+			// covered collects every finding that at least one listed fixer matches. Findings left
 			// outside it are grouped later as advice-only rows.
-			HashSet<Finding> hashSet = new HashSet<Finding>();
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
+			HashSet<Finding> covered = new HashSet<Finding>();
+			int oneClickKinds = 0;
+			int reviewKinds = 0;
+			int adviceOnlyFindings = 0;
 			this._lv.View = View.Details;
 			this._lv.FullRowSelect = true;
 			this._lv.MultiSelect = false;
@@ -303,83 +302,83 @@ namespace War3MapCheck
 			this._lv.Columns.Add("本图命中", 80);
 			this._lv.Columns.Add("能做", 90);
 			this._lv.Columns.Add("它做什么 / 要注意什么", 640);
-			foreach (Optimizer.Fixer f in list)
+			foreach (Optimizer.Fixer f in fixers)
 			{
-				List<Finding> list2 = new List<Finding>();
+				List<Finding> hits = new List<Finding>();
 				foreach (Finding item in findings)
 				{
 					if (Optimizer.MatchTitle(f, item))
 					{
-						list2.Add(item);
+						hits.Add(item);
 					}
 				}
 				// A fixer row is shown when it matches at least one finding in this map, or when
 				// its status is "ready". Ready fixers therefore appear even with zero hits.
-				if (list2.Count != 0 || !(f.Status != "ready"))
+				if (hits.Count != 0 || f.Status == "ready")
 				{
 					// A missing tool outranks the status. Otherwise "ready" maps to one-click,
 					// "review" to per-item review, and any other status to not wired up.
-					string text = f.ToolOk ? ((f.Status == "ready") ? "可一键" : ((f.Status == "review") ? "须逐条核" : "还没接")) : "工具缺";
-					if (text == "可一键")
+					string canDo = f.ToolOk ? ((f.Status == "ready") ? "可一键" : ((f.Status == "review") ? "须逐条核" : "还没接")) : "工具缺";
+					if (canDo == "可一键")
 					{
-						num++;
+						oneClickKinds++;
 					}
-					else if (text == "须逐条核")
+					else if (canDo == "须逐条核")
 					{
-						num2++;
+						reviewKinds++;
 					}
-					string text2 = f.Desc + ((f.Expect.Length > 0) ? ("（复检预期：" + f.Expect + "）") : "");
+					string desc = f.Desc + ((f.Expect.Length > 0) ? ("（复检预期：" + f.Expect + "）") : "");
 					if (f.Id == "flip_dispatch_lock")
 					{
-						text2 += "　⚠ 会让带「触发器已启用」条件的锁真的生效（你 09-18 回退过 52 处）";
+						desc += "　⚠ 会让带「触发器已启用」条件的锁真的生效（你 09-18 回退过 52 处）";
 					}
 					ListViewItem listViewItem = new ListViewItem(f.Name + "　[" + f.Id + "]");
-					listViewItem.SubItems.Add(list2.Count.ToString() + " 条");
-					listViewItem.SubItems.Add(text);
-					listViewItem.SubItems.Add(text2);
+					listViewItem.SubItems.Add(hits.Count.ToString() + " 条");
+					listViewItem.SubItems.Add(canDo);
+					listViewItem.SubItems.Add(desc);
 					// Tag holds the fixer Id for 确认. The advice-only rows below use an empty Tag
 					// to mean "no automatic fix".
 					listViewItem.Tag = f.Id;
-					listViewItem.ForeColor = (text == "可一键") ? Color.FromArgb(20, 110, 60) : Color.FromArgb(90, 90, 90);
+					listViewItem.ForeColor = (canDo == "可一键") ? Color.FromArgb(20, 110, 60) : Color.FromArgb(90, 90, 90);
 					this._lv.Items.Add(listViewItem);
-					// Only shown rows add to hashSet. A hidden fixer with no hits has an empty
+					// Only shown rows add to covered. A hidden fixer with no hits has an empty
 					// list, so it covers nothing.
-					hashSet.UnionWith(list2);
+					covered.UnionWith(hits);
 				}
 			}
 			// Findings are grouped by title stem with ordinal comparison. Findings that differ
 			// only in the number after the colon land in one row.
-			Dictionary<string, List<Finding>> dictionary = new Dictionary<string, List<Finding>>(StringComparer.Ordinal);
+			Dictionary<string, List<Finding>> byStem = new Dictionary<string, List<Finding>>(StringComparer.Ordinal);
 			foreach (Finding finding in findings)
 			{
-				if (!hashSet.Contains(finding))
+				if (!covered.Contains(finding))
 				{
 					string key = 一键优化弹窗.标题主干(finding.Title ?? "");
-					List<Finding> list3;
-					if (!dictionary.TryGetValue(key, out list3))
+					List<Finding> group;
+					if (!byStem.TryGetValue(key, out group))
 					{
-						list3 = (dictionary[key] = new List<Finding>());
+						group = byStem[key] = new List<Finding>();
 					}
-					list3.Add(finding);
+					group.Add(finding);
 				}
 			}
-			foreach (KeyValuePair<string, List<Finding>> keyValuePair in dictionary)
+			foreach (KeyValuePair<string, List<Finding>> kv in byStem)
 			{
-				num3 += keyValuePair.Value.Count;
+				adviceOnlyFindings += kv.Value.Count;
 				// Each group shows the advice of its first finding, cut to 200 characters plus an
 				// ellipsis.
-				string text3 = (keyValuePair.Value[0].Advice.Length > 0) ? keyValuePair.Value[0].Advice : "看卡片里的证据与建议，手工处理。";
-				if (text3.Length > 200)
+				string advice = (kv.Value[0].Advice.Length > 0) ? kv.Value[0].Advice : "看卡片里的证据与建议，手工处理。";
+				if (advice.Length > 200)
 				{
-					text3 = text3.Substring(0, 200) + "…";
+					advice = advice.Substring(0, 200) + "…";
 				}
-				ListViewItem listViewItem2 = new ListViewItem(keyValuePair.Key + "　（本图独有，登记表里没有自动改法）");
-				listViewItem2.SubItems.Add(keyValuePair.Value.Count.ToString() + " 条");
-				listViewItem2.SubItems.Add("仅建议");
-				listViewItem2.SubItems.Add(text3);
-				listViewItem2.Tag = "";
-				listViewItem2.ForeColor = Color.FromArgb(120, 120, 120);
-				this._lv.Items.Add(listViewItem2);
+				ListViewItem adviceItem = new ListViewItem(kv.Key + "　（本图独有，登记表里没有自动改法）");
+				adviceItem.SubItems.Add(kv.Value.Count.ToString() + " 条");
+				adviceItem.SubItems.Add("仅建议");
+				adviceItem.SubItems.Add(advice);
+				adviceItem.Tag = "";
+				adviceItem.ForeColor = Color.FromArgb(120, 120, 120);
+				this._lv.Items.Add(adviceItem);
 			}
 			if (this._lv.Items.Count > 0)
 			{
@@ -393,30 +392,30 @@ namespace War3MapCheck
 			label.Dock = DockStyle.Top;
 			label.Height = 58;
 			label.Padding = new System.Windows.Forms.Padding(12, 8, 12, 0);
-			// The counts are per category for fixers (num, num2) but per finding for advice-only
-			// groups (num3).
-			label.Text = "本图共 " + findings.Count.ToString() + " 条结论：可一键 " + num.ToString() + " 类、须逐条核 " + num2.ToString() + " 类、仅建议 " + num3.ToString() + " 条（**按这张图的结论现算的**，所以别的作者的图会不一样）。\n选中一项 → 点右下「整图执行」：只跑当前图，改动写在原图旁边的 <原名>_已优化.w3x 上（原图不动，跑完自动复检）。";
+			// The counts are per category for fixers (oneClickKinds, reviewKinds) but per finding for
+			// advice-only groups (adviceOnlyFindings).
+			label.Text = "本图共 " + findings.Count.ToString() + " 条结论：可一键 " + oneClickKinds.ToString() + " 类、须逐条核 " + reviewKinds.ToString() + " 类、仅建议 " + adviceOnlyFindings.ToString() + " 条（**按这张图的结论现算的**，所以别的作者的图会不一样）。\n选中一项 → 点右下「整图执行」：只跑当前图，改动写在原图旁边的 <原名>_已优化.w3x 上（原图不动，跑完自动复检）。";
 			Panel panel = new Panel();
 			panel.Dock = DockStyle.Bottom;
 			panel.Height = 46;
 			panel.Padding = new System.Windows.Forms.Padding(10);
-			Button button = new Button();
-			button.Text = "整图执行";
-			button.Bounds = new System.Drawing.Rectangle(880, 8, 110, 30);
-			button.Click += delegate(object s, EventArgs e)
+			Button btnRun = new Button();
+			btnRun.Text = "整图执行";
+			btnRun.Bounds = new System.Drawing.Rectangle(880, 8, 110, 30);
+			btnRun.Click += delegate(object s, EventArgs e)
 			{
 				this.确认();
 			};
-			Button button2 = new Button();
-			button2.Text = "取消";
-			button2.Bounds = new System.Drawing.Rectangle(998, 8, 110, 30);
-			button2.DialogResult = DialogResult.Cancel;
+			Button btnCancel = new Button();
+			btnCancel.Text = "取消";
+			btnCancel.Bounds = new System.Drawing.Rectangle(998, 8, 110, 30);
+			btnCancel.DialogResult = DialogResult.Cancel;
 			panel.Controls.AddRange(new System.Windows.Forms.Control[]
 			{
-				button,
-				button2
+				btnRun,
+				btnCancel
 			});
-			this.CancelButton = button2;
+			this.CancelButton = btnCancel;
 			base.Controls.Add(this._lv);
 			base.Controls.Add(panel);
 			base.Controls.Add(label);
@@ -449,8 +448,8 @@ namespace War3MapCheck
 				return;
 			}
 			ListViewItem listViewItem = this._lv.SelectedItems[0];
-			string text = listViewItem.Tag as string ?? "";
-			if (text.Length == 0)
+			string id = listViewItem.Tag as string ?? "";
+			if (id.Length == 0)
 			{
 				MessageBox.Show(this, "这一类没有对应的自动改法（只能看卡片建议手工处理）。", "提示");
 				return;
@@ -462,7 +461,7 @@ namespace War3MapCheck
 				MessageBox.Show(this, "这一项的工具不在（缺脚本/可执行），先补上再用。", "提示");
 				return;
 			}
-			this.选中Id = text;
+			this.选中Id = id;
 			this.DialogResult = DialogResult.OK;
 			this.Close();
 		}
@@ -483,43 +482,43 @@ namespace War3MapCheck
 			this.FormBorderStyle = FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
-			Label label = new Label();
-			label.Text = "将要做：";
-			label.AutoSize = true;
-			label.Location = new System.Drawing.Point(14, 14);
-			TextBox textBox = new TextBox();
-			textBox.Multiline = true;
-			textBox.ReadOnly = true;
-			textBox.Bounds = new System.Drawing.Rectangle(14, 36, 530, 70);
-			textBox.Text = 做什么;
-			Label label2 = new Label();
-			label2.Text = "改在（原图不动）：";
-			label2.AutoSize = true;
-			label2.Location = new System.Drawing.Point(14, 116);
-			TextBox textBox2 = new TextBox();
-			textBox2.Multiline = true;
-			textBox2.ReadOnly = true;
-			textBox2.Bounds = new System.Drawing.Rectangle(14, 138, 530, 40);
-			textBox2.Text = 副本;
-			Button button = new Button();
-			button.Text = "执行";
-			button.DialogResult = DialogResult.OK;
-			button.Bounds = new System.Drawing.Rectangle(364, 184, 88, 26);
-			Button button2 = new Button();
-			button2.Text = "取消";
-			button2.DialogResult = DialogResult.Cancel;
-			button2.Bounds = new System.Drawing.Rectangle(458, 184, 88, 26);
+			Label lblWhat = new Label();
+			lblWhat.Text = "将要做：";
+			lblWhat.AutoSize = true;
+			lblWhat.Location = new System.Drawing.Point(14, 14);
+			TextBox txtWhat = new TextBox();
+			txtWhat.Multiline = true;
+			txtWhat.ReadOnly = true;
+			txtWhat.Bounds = new System.Drawing.Rectangle(14, 36, 530, 70);
+			txtWhat.Text = 做什么;
+			Label lblCopy = new Label();
+			lblCopy.Text = "改在（原图不动）：";
+			lblCopy.AutoSize = true;
+			lblCopy.Location = new System.Drawing.Point(14, 116);
+			TextBox txtCopy = new TextBox();
+			txtCopy.Multiline = true;
+			txtCopy.ReadOnly = true;
+			txtCopy.Bounds = new System.Drawing.Rectangle(14, 138, 530, 40);
+			txtCopy.Text = 副本;
+			Button btnRun = new Button();
+			btnRun.Text = "执行";
+			btnRun.DialogResult = DialogResult.OK;
+			btnRun.Bounds = new System.Drawing.Rectangle(364, 184, 88, 26);
+			Button btnCancel = new Button();
+			btnCancel.Text = "取消";
+			btnCancel.DialogResult = DialogResult.Cancel;
+			btnCancel.Bounds = new System.Drawing.Rectangle(458, 184, 88, 26);
 			base.Controls.AddRange(new System.Windows.Forms.Control[]
 			{
-				label,
-				textBox,
-				label2,
-				textBox2,
-				button,
-				button2
+				lblWhat,
+				txtWhat,
+				lblCopy,
+				txtCopy,
+				btnRun,
+				btnCancel
 			});
-			this.AcceptButton = button;
-			this.CancelButton = button2;
+			this.AcceptButton = btnRun;
+			this.CancelButton = btnCancel;
 		}
 	}
 
@@ -534,48 +533,48 @@ namespace War3MapCheck
 			this.FormBorderStyle = FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
-			Label label = new Label();
-			label.Text = 标题;
-			label.AutoSize = false;
-			label.Bounds = new System.Drawing.Rectangle(14, 12, 650, 34);
-			label.Font = new Font("Microsoft YaHei", 9.5f, FontStyle.Bold);
-			Label label2 = new Label();
-			label2.Text = "将写进档案的规则行（可手改）：";
-			label2.AutoSize = true;
-			label2.Location = new System.Drawing.Point(14, 52);
-			TextBox textBox = new TextBox();
-			textBox.Multiline = true;
-			textBox.Bounds = new System.Drawing.Rectangle(14, 74, 650, 56);
-			textBox.Text = 规则行;
-			Label label3 = new Label();
-			label3.Text = "理由（写进档案，给自己看的）：";
-			label3.AutoSize = true;
-			label3.Location = new System.Drawing.Point(14, 138);
-			TextBox textBox2 = new TextBox();
-			textBox2.Bounds = new System.Drawing.Rectangle(14, 160, 650, 26);
-			textBox2.Text = "这张图就是我这么写的";
-			Button button = new Button();
-			button.Text = "写入档案";
-			button.DialogResult = DialogResult.OK;
-			button.Bounds = new System.Drawing.Rectangle(484, 200, 88, 28);
-			Button button2 = new Button();
-			button2.Text = "取消";
-			button2.DialogResult = DialogResult.Cancel;
-			button2.Bounds = new System.Drawing.Rectangle(578, 200, 86, 28);
-			this.规则行字段 = textBox;
-			this.理由字段 = textBox2;
+			Label lblTitle = new Label();
+			lblTitle.Text = 标题;
+			lblTitle.AutoSize = false;
+			lblTitle.Bounds = new System.Drawing.Rectangle(14, 12, 650, 34);
+			lblTitle.Font = new Font("Microsoft YaHei", 9.5f, FontStyle.Bold);
+			Label lblRule = new Label();
+			lblRule.Text = "将写进档案的规则行（可手改）：";
+			lblRule.AutoSize = true;
+			lblRule.Location = new System.Drawing.Point(14, 52);
+			TextBox txtRule = new TextBox();
+			txtRule.Multiline = true;
+			txtRule.Bounds = new System.Drawing.Rectangle(14, 74, 650, 56);
+			txtRule.Text = 规则行;
+			Label lblReason = new Label();
+			lblReason.Text = "理由（写进档案，给自己看的）：";
+			lblReason.AutoSize = true;
+			lblReason.Location = new System.Drawing.Point(14, 138);
+			TextBox txtReason = new TextBox();
+			txtReason.Bounds = new System.Drawing.Rectangle(14, 160, 650, 26);
+			txtReason.Text = "这张图就是我这么写的";
+			Button btnWrite = new Button();
+			btnWrite.Text = "写入档案";
+			btnWrite.DialogResult = DialogResult.OK;
+			btnWrite.Bounds = new System.Drawing.Rectangle(484, 200, 88, 28);
+			Button btnCancel = new Button();
+			btnCancel.Text = "取消";
+			btnCancel.DialogResult = DialogResult.Cancel;
+			btnCancel.Bounds = new System.Drawing.Rectangle(578, 200, 86, 28);
+			this.规则行字段 = txtRule;
+			this.理由字段 = txtReason;
 			base.Controls.AddRange(new System.Windows.Forms.Control[]
 			{
-				label,
-				label2,
-				textBox,
-				label3,
-				textBox2,
-				button,
-				button2
+				lblTitle,
+				lblRule,
+				txtRule,
+				lblReason,
+				txtReason,
+				btnWrite,
+				btnCancel
 			});
-			this.AcceptButton = button;
-			this.CancelButton = button2;
+			this.AcceptButton = btnWrite;
+			this.CancelButton = btnCancel;
 		}
 
 		/// <summary>
@@ -588,18 +587,18 @@ namespace War3MapCheck
 		{
 			if (base.DialogResult == DialogResult.OK)
 			{
-				string text = this.规则行字段.Text.Trim();
-				int num = text.IndexOf("理由", StringComparison.Ordinal);
-				if (num >= 0)
+				string line = this.规则行字段.Text.Trim();
+				int reasonAt = line.IndexOf("理由", StringComparison.Ordinal);
+				if (reasonAt >= 0)
 				{
-					text = text.Substring(0, num).TrimEnd(new char[]
+					line = line.Substring(0, reasonAt).TrimEnd(new char[]
 					{
 						' ',
 						'|'
 					});
 				}
-				text = text + " | 理由 = " + this.理由字段.Text.Trim();
-				this.规则行字段.Text = text;
+				line = line + " | 理由 = " + this.理由字段.Text.Trim();
+				this.规则行字段.Text = line;
 			}
 			base.OnClosing(e);
 		}
@@ -676,7 +675,7 @@ namespace War3MapCheck
 						{
 							// Only positive widths are scaled. Example: a 300-pixel column at
 							// factor 1.5 becomes 450.
-							columnHeader.Width = (int)Math.Round((double)(columnHeader.Width * f));
+							columnHeader.Width = (int)Math.Round(columnHeader.Width * f);
 						}
 					}
 				}
@@ -687,7 +686,7 @@ namespace War3MapCheck
 					{
 						if (dataGridViewColumn.Width > 0)
 						{
-							dataGridViewColumn.Width = (int)Math.Round((double)(dataGridViewColumn.Width * f));
+							dataGridViewColumn.Width = (int)Math.Round(dataGridViewColumn.Width * f);
 						}
 					}
 				}
@@ -715,54 +714,54 @@ namespace War3MapCheck
 				{
 					return UiForm._factor;
 				}
-				float num = 0f;
+				float factor = 0f;
 				try
 				{
 					string environmentVariable = Environment.GetEnvironmentVariable("WMC_UI_SCALE");
 					if (!string.IsNullOrEmpty(environmentVariable))
 					{
-						// A value that fails to parse leaves num at 0, which falls through to DPI
+						// A value that fails to parse leaves factor at 0, which falls through to DPI
 						// detection.
-						float.TryParse(environmentVariable, out num);
+						float.TryParse(environmentVariable, out factor);
 					}
 				}
 				catch
 				{
 				}
-				if (num <= 0f)
+				if (factor <= 0f)
 				{
 					try
 					{
-						int num2 = 1;
+						int awareness = 1;
 						// Awareness 0 means the system already bitmap-scales the window. Scaling
 						// here as well would enlarge it twice.
-						if (UiForm.GetProcessDpiAwareness(IntPtr.Zero, out num2) == 0 && num2 == 0)
+						if (UiForm.GetProcessDpiAwareness(IntPtr.Zero, out awareness) == 0 && awareness == 0)
 						{
-							num = 1f;
+							factor = 1f;
 						}
 						else
 						{
 							using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero))
 							{
-								num = graphics.DpiX / 96f;
+								factor = graphics.DpiX / 96f;
 							}
 						}
 					}
 					catch
 					{
-						num = 1f;
+						factor = 1f;
 					}
 				}
-				if (num < 1.15f)
+				if (factor < 1.15f)
 				{
-					num = 1.15f;
+					factor = 1.15f;
 				}
-				if (num > 2.5f)
+				if (factor > 2.5f)
 				{
-					num = 2.5f;
+					factor = 2.5f;
 				}
-				UiForm._factor = num;
-				return num;
+				UiForm._factor = factor;
+				return factor;
 			}
 		}
 
@@ -794,35 +793,35 @@ namespace War3MapCheck
 			Panel panel = new Panel();
 			panel.Dock = DockStyle.Bottom;
 			panel.Height = 44;
-			Button button = new Button();
-			button.Text = "撤销选中";
-			button.Width = 100;
-			button.Left = 8;
-			button.Top = 8;
-			Button button2 = new Button();
-			button2.Text = "清空全部";
-			button2.Width = 100;
-			button2.Left = 116;
-			button2.Top = 8;
-			Button button3 = new Button();
-			button3.Text = "打开档案文件";
-			button3.Width = 120;
-			button3.Left = 224;
-			button3.Top = 8;
-			Button button4 = new Button();
-			button4.Text = "关闭";
-			button4.Width = 80;
-			button4.Left = 350;
-			button4.Top = 8;
-			button.Click += delegate(object s, EventArgs e)
+			Button btnUndo = new Button();
+			btnUndo.Text = "撤销选中";
+			btnUndo.Width = 100;
+			btnUndo.Left = 8;
+			btnUndo.Top = 8;
+			Button btnClear = new Button();
+			btnClear.Text = "清空全部";
+			btnClear.Width = 100;
+			btnClear.Left = 116;
+			btnClear.Top = 8;
+			Button btnOpen = new Button();
+			btnOpen.Text = "打开档案文件";
+			btnOpen.Width = 120;
+			btnOpen.Left = 224;
+			btnOpen.Top = 8;
+			Button btnClose = new Button();
+			btnClose.Text = "关闭";
+			btnClose.Width = 80;
+			btnClose.Left = 350;
+			btnClose.Top = 8;
+			btnUndo.Click += delegate(object s, EventArgs e)
 			{
 				this.撤销(false);
 			};
-			button2.Click += delegate(object s, EventArgs e)
+			btnClear.Click += delegate(object s, EventArgs e)
 			{
 				this.撤销(true);
 			};
-			button3.Click += delegate(object s, EventArgs e)
+			btnOpen.Click += delegate(object s, EventArgs e)
 			{
 				try
 				{
@@ -833,16 +832,16 @@ namespace War3MapCheck
 					MessageBox.Show(this, "打不开：" + ex.Message, "豁免档案");
 				}
 			};
-			button4.Click += delegate(object s, EventArgs e)
+			btnClose.Click += delegate(object s, EventArgs e)
 			{
 				this.Close();
 			};
 			panel.Controls.AddRange(new System.Windows.Forms.Control[]
 			{
-				button,
-				button2,
-				button3,
-				button4
+				btnUndo,
+				btnClear,
+				btnOpen,
+				btnClose
 			});
 			base.Controls.Add(this._box);
 			base.Controls.Add(this._tip);
@@ -864,20 +863,20 @@ namespace War3MapCheck
 				this._tip.Text = "档案文件不存在（还没豁免过任何一条）：" + this._file;
 				return;
 			}
-			int num = 0;
+			int count = 0;
 			try
 			{
-				foreach (string text in File.ReadAllLines(this._file, Encoding.UTF8))
+				foreach (string line in File.ReadAllLines(this._file, Encoding.UTF8))
 				{
-					string text2 = text.Trim();
-					if (text2.Length != 0 && !text2.StartsWith("#") && !text2.StartsWith("//"))
+					string trimmed = line.Trim();
+					if (trimmed.Length != 0 && !trimmed.StartsWith("#") && !trimmed.StartsWith("//"))
 					{
-						ExemptRule exemptRule = Exempt.ParseRule(text);
-						if (exemptRule != null)
+						ExemptRule rule = Exempt.ParseRule(line);
+						if (rule != null)
 						{
-							num++;
-							this._ruleLines.Add(text);
-							this._box.Items.Add(num.ToString() + ". " + Exempt.RuleText(exemptRule));
+							count++;
+							this._ruleLines.Add(line);
+							this._box.Items.Add(count.ToString() + ". " + Exempt.RuleText(rule));
 						}
 					}
 				}
@@ -887,64 +886,64 @@ namespace War3MapCheck
 				this._tip.Text = "读不了档案：" + ex.Message;
 				return;
 			}
-			this._tip.Text = "档案：" + this._file + "\r\n共 " + num.ToString() + " 条豁免规则 ——「撤销选中」= 删掉选中的规则；改完关掉窗口会问你要不要重新分析。";
+			this._tip.Text = "档案：" + this._file + "\r\n共 " + count.ToString() + " 条豁免规则 ——「撤销选中」= 删掉选中的规则；改完关掉窗口会问你要不要重新分析。";
 		}
 
 		private void 撤销(bool all)
 		{
-			List<string> list = new List<string>();
+			List<string> toRemove = new List<string>();
 			if (all)
 			{
 				foreach (string item in this._ruleLines)
 				{
-					list.Add(item);
+					toRemove.Add(item);
 				}
 			}
 			else
 			{
 				// Selected indices map directly into _ruleLines, because both are filled together
 				// in 重读.
-				foreach (int num in this._box.SelectedIndices)
+				foreach (int index in this._box.SelectedIndices)
 				{
-					if (num >= 0 && num < this._ruleLines.Count)
+					if (index >= 0 && index < this._ruleLines.Count)
 					{
-						list.Add(this._ruleLines[num]);
+						toRemove.Add(this._ruleLines[index]);
 					}
 				}
 			}
-			if (list.Count == 0)
+			if (toRemove.Count == 0)
 			{
 				MessageBox.Show(this, "先在上面的列表里选中要撤销的规则。", "豁免档案");
 				return;
 			}
-			if (MessageBox.Show(this, "确定撤销 " + list.Count.ToString() + " 条豁免规则？", "豁免档案", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) != DialogResult.OK)
+			if (MessageBox.Show(this, "确定撤销 " + toRemove.Count.ToString() + " 条豁免规则？", "豁免档案", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) != DialogResult.OK)
 			{
 				return;
 			}
 			try
 			{
-				List<string> list2 = new List<string>();
+				List<string> kept = new List<string>();
 				// Removal is by exact match against the raw line. Every copy of a duplicated rule
 				// line is removed, while comments and blank lines are kept.
-				foreach (string text in File.ReadAllLines(this._file, Encoding.UTF8))
+				foreach (string line in File.ReadAllLines(this._file, Encoding.UTF8))
 				{
-					bool flag = false;
-					foreach (string text2 in list)
+					bool drop = false;
+					foreach (string target in toRemove)
 					{
-						if (text == text2)
+						if (line == target)
 						{
-							flag = true;
+							drop = true;
 							break;
 						}
 					}
-					if (!flag)
+					if (!drop)
 					{
-						list2.Add(text);
+						kept.Add(line);
 					}
 				}
 				// The file is rewritten as UTF-8 without a BOM. Afterwards 改了 is set so the caller
 				// can offer to re-analyse, and the list is reread from disk.
-				File.WriteAllLines(this._file, list2.ToArray(), new UTF8Encoding(false));
+				File.WriteAllLines(this._file, kept.ToArray(), new UTF8Encoding(false));
 				this.改了 = true;
 				this.重读();
 			}

@@ -52,13 +52,13 @@ namespace War3MapCheck
 
             var top = new Panel { Dock = DockStyle.Top, Height = 78, Padding = new Padding(10, 8, 10, 4) };
             var row1 = new Panel { Dock = DockStyle.Top, Height = 30 };
-            var lla = new Label { Text = "地图包", Dock = DockStyle.Left, Width = 60, TextAlign = ContentAlignment.MiddleLeft };
-            var fl = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 240, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 1, 0, 0) };
-            var b1 = new Button { Text = "选择地图…", Width = 100, Height = 27 }; b1.Click += (a, b) => 选地图();
+            var lblMap = new Label { Text = "地图包", Dock = DockStyle.Left, Width = 60, TextAlign = ContentAlignment.MiddleLeft };
+            var flTop = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 240, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 1, 0, 0) };
+            var btnPick = new Button { Text = "选择地图…", Width = 100, Height = 27 }; btnPick.Click += (a, b) => 选地图();
             _btnAnalyze.Text = "开始分析"; _btnAnalyze.Width = 110; _btnAnalyze.Height = 27; _btnAnalyze.Enabled = false; _btnAnalyze.Click += (a, b) => 开始分析();
-            fl.Controls.Add(_btnAnalyze); fl.Controls.Add(b1);
+            flTop.Controls.Add(_btnAnalyze); flTop.Controls.Add(btnPick);
             _map.Dock = DockStyle.Fill; _map.ReadOnly = true;
-            row1.Controls.Add(lla); row1.Controls.Add(fl); row1.Controls.Add(_map);
+            row1.Controls.Add(lblMap); row1.Controls.Add(flTop); row1.Controls.Add(_map);
             _status.Dock = DockStyle.Fill; _status.ForeColor = Color.FromArgb(60, 60, 60);
             _status.Text = "把 .w3x 拖进窗口，或点「选择地图…」。分析约 1 分钟（与检查器同一套判定）。";
             top.Controls.Add(_status); top.Controls.Add(row1);
@@ -75,18 +75,18 @@ namespace War3MapCheck
             _btnHtml.Text = "导出 HTML…"; _btnHtml.SetBounds(762, 3, 96, 26); _btnHtml.Click += (a, b) => 导出表格(true);
             _btnExMgr.Text = "豁免档案…"; _btnExMgr.SetBounds(864, 3, 96, 26); _btnExMgr.Click += (a, b) => 豁免档案_点了();
             filt.Controls.AddRange(new Control[] { _btnCsv, _btnHtml, _btnExMgr });
-            foreach (var _cb in new[] { _cHi, _cMid, _cLow, _cInfo, _onlyFixable }) _cb.CheckedChanged += (a, b) => 填列表();
+            foreach (var cb in new[] { _cHi, _cMid, _cLow, _cInfo, _onlyFixable }) cb.CheckedChanged += (a, b) => 填列表();
 
             _cmbCat.DropDownStyle = ComboBoxStyle.DropDownList; _cmbCat.SetBounds(10, 38, 100, 24);
             _cmbCat.Items.AddRange(new object[] { "全部类别", "卡顿", "崩图", "异步", "泄露", "文本" }); _cmbCat.SelectedIndex = 0;
             _cmbTrig.DropDownStyle = ComboBoxStyle.DropDownList; _cmbTrig.SetBounds(118, 38, 118, 24);
             _cmbTrig.Items.Add("全部触发器"); _cmbTrig.SelectedIndex = 0;
-            var l3 = new Label { Text = "搜:", AutoSize = true }; l3.SetBounds(244, 42, 24, 18);
+            var lblKw = new Label { Text = "搜:", AutoSize = true }; lblKw.SetBounds(244, 42, 24, 18);
             _kw.SetBounds(270, 38, 140, 24);
             _cmbEx.DropDownStyle = ComboBoxStyle.DropDownList; _cmbEx.SetBounds(418, 38, 140, 24);
             _cmbEx.Items.AddRange(new object[] { "只看未豁免（默认）", "全部结论", "只看已豁免" }); _cmbEx.SelectedIndex = 0;
             _cnt.AutoSize = true; _cnt.SetBounds(568, 42, 380, 18); _cnt.ForeColor = 灰;
-            filt.Controls.Add(l3);
+            filt.Controls.Add(lblKw);
             _cmbCat.SelectedIndexChanged += (a, b) => { if (!_刷新触发器下拉中) 填列表(); };
             _cmbTrig.SelectedIndexChanged += (a, b) => { if (!_刷新触发器下拉中) 填列表(); };
             _cmbEx.SelectedIndexChanged += (a, b) => { if (!_刷新触发器下拉中) 填列表(); };
@@ -128,9 +128,9 @@ namespace War3MapCheck
             _btnOpenWs.Text = "工作副本目录"; _btnOpenWs.SetBounds(264, 8, 120, 28); _btnOpenWs.Click += (a, b) => 打开副本目录();
             _btnEnv.Text = "环境…"; _btnEnv.SetBounds(0, 0, 90, 28); _btnEnv.Click += (a, b) => { using (var d = new 环境弹窗()) d.ShowDialog(this); };
             _btnReset.Text = "副本：从原图重来"; _btnReset.SetBounds(392, 8, 140, 28); _btnReset.Click += (a, b) => 重置副本();
-            var flb = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(6, 6, 6, 0) };
-            flb.Controls.AddRange(new Control[] { _btnFixOne, _btnExempt, _btnOpenWs, _btnReset, _btnEnv });
-            bottom.Controls.Add(flb);
+            var flBottom = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(6, 6, 6, 0) };
+            flBottom.Controls.AddRange(new Control[] { _btnFixOne, _btnExempt, _btnOpenWs, _btnReset, _btnEnv });
+            bottom.Controls.Add(flBottom);
             _detail.ReadOnly = true; _detail.Dock = DockStyle.Fill; _detail.BackColor = Color.White; _detail.Font = new Font("Microsoft YaHei", 10f); _detail.WordWrap = true; _detail.DetectUrls = false;
             right.Controls.Add(_detail); right.Controls.Add(bottom);
             sp.Panel2.Controls.Add(right);
@@ -261,7 +261,7 @@ namespace War3MapCheck
                 if (_cmbCat.SelectedIndex > 0 && f.Category != (string)_cmbCat.SelectedItem) continue;
                 // The combo item carries a "（N）" count suffix. It is stripped before comparing
                 // with the finding's trigger name.
-                if (_cmbTrig.SelectedIndex > 0 && 工具.触发器名(f) != 触发器材((string)_cmbTrig.SelectedItem)) continue;
+                if (_cmbTrig.SelectedIndex > 0 && 工具.触发器名(f) != 下拉项触发器名((string)_cmbTrig.SelectedItem)) continue;
                 var kw = _kw.Text.Trim();
                 if (kw.Length > 0 && !匹配关键词(f, kw)) continue;
                 // An empty string from 单条可行性 means the finding can be fixed on its own. A
@@ -332,7 +332,7 @@ namespace War3MapCheck
             {
                 // The kept selection is the bare trigger name. Counts change between refreshes, so
                 // the old item text with its suffix cannot be matched directly.
-                string keep = _cmbTrig.SelectedIndex > 0 ? 触发器材((string)_cmbTrig.SelectedItem) : "全部触发器";
+                string keep = _cmbTrig.SelectedIndex > 0 ? 下拉项触发器名((string)_cmbTrig.SelectedItem) : "全部触发器";
                 var counts = new Dictionary<string, int>(StringComparer.Ordinal);
                 foreach (var f in _findings)
                 {
@@ -363,7 +363,7 @@ namespace War3MapCheck
             }
             finally { _刷新触发器下拉中 = false; }
         }
-        static string 触发器材(string s)
+        static string 下拉项触发器名(string s)
         {
             // s 可能带「（N）」后缀，摘掉
             if (s == null) return "";
@@ -378,7 +378,7 @@ namespace War3MapCheck
         void 刷新触发器汇总()
         {
             if (_lvTrig == null) return;
-            string keep = _cmbTrig.SelectedIndex > 0 ? 触发器材((string)_cmbTrig.SelectedItem) : "";
+            string keep = _cmbTrig.SelectedIndex > 0 ? 下拉项触发器名((string)_cmbTrig.SelectedItem) : "";
             _lvTrig.BeginUpdate();
             _lvTrig.Items.Clear();
             var allItem = new ListViewItem("(全部触发器)");
@@ -426,7 +426,7 @@ namespace War3MapCheck
             var name = _lvTrig.SelectedItems[0].Text;
             if (name == "(全部触发器)") { _cmbTrig.SelectedIndex = 0; return; }
             for (int i = 1; i < _cmbTrig.Items.Count; i++)
-                if (触发器材((string)_cmbTrig.Items[i]) == name) { _cmbTrig.SelectedIndex = i; return; }
+                if (下拉项触发器名((string)_cmbTrig.Items[i]) == name) { _cmbTrig.SelectedIndex = i; return; }
             _cmbTrig.SelectedIndex = 0;
         }
 
@@ -511,13 +511,13 @@ namespace War3MapCheck
             if (map.Length == 0) { MessageBox.Show(this, "先在窗口里选（或拖入）一张地图。", "War3Map 检查器"); return; }
             // An empty second argument and an empty return mean no profile matched this map. In
             // that case nothing is created here.
-            var isProfile = Exempt.MatchProfile(map, "");
-            if (isProfile.Length == 0)
+            var profile = Exempt.MatchProfile(map, "");
+            if (profile.Length == 0)
             {
                 MessageBox.Show(this, "这张图还没有豁免档案 —— 在列表里选一条点「豁免这一条…」就会自动建。", "War3Map 检查器");
                 return;
             }
-            using (var f = new 豁免档案窗口(Exempt.ProfilePath(isProfile)))
+            using (var f = new 豁免档案窗口(Exempt.ProfilePath(profile)))
             {
                 f.ShowDialog(this);
                 if (!f.改了) return;
@@ -571,32 +571,32 @@ namespace War3MapCheck
             var model = 工具.上下文模型(map);
             var blks = lines.Length != 0 ? 工具.找存疑(map, f, out why) : new List<工具.代码块>();
             // 上：编辑器里这个触发器的原文（带层级与问题动作标记）
-            加(_detail, "存疑动作\n", 11.5f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(40, 40, 40));
+            加(_detail, "存疑动作\n", 11.5f, FontStyle.Bold, Color.FromArgb(40, 40, 40));
             string why2 = "";
             var editor = new List<工具.原文行>();
             if (File.Exists(map)) editor = 工具.编辑器原文(map, f, out why2);
             if (editor.Count > 0)
             {
-                加(_detail, "编辑器里的这个触发器（" + 工具.触发器名(f) + "）：\n", 10.5f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(11, 93, 173));
+                加(_detail, "编辑器里的这个触发器（" + 工具.触发器名(f) + "）：\n", 10.5f, FontStyle.Bold, Color.FromArgb(11, 93, 173));
                 foreach (var l in editor)
                 {
                     var txt = (l.文 ?? "").Replace("\r", "").TrimEnd();
                     if (txt.Length == 0) continue;
                     if (l.分组)
-                        加(_detail, txt + "\n", 10.5f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(60, 60, 60));
+                        加(_detail, txt + "\n", 10.5f, FontStyle.Bold, Color.FromArgb(60, 60, 60));
                     else
-                        加(_detail, (l.问题 ? "  ★ " : "    ") + new string(' ', l.深 * 2) + txt + "\n", l.问题 ? 10.5f : 10f, l.问题 ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular, l.问题 ? 红 : System.Drawing.Color.FromArgb(30, 30, 30));
+                        加(_detail, (l.问题 ? "  ★ " : "    ") + new string(' ', l.深 * 2) + txt + "\n", l.问题 ? 10.5f : 10f, l.问题 ? FontStyle.Bold : FontStyle.Regular, l.问题 ? 红 : Color.FromArgb(30, 30, 30));
                 }
-                加(_detail, "（★ = 本条结论点名的那几个动作）\n", 9f, System.Drawing.FontStyle.Regular, 灰);
+                加(_detail, "（★ = 本条结论点名的那几个动作）\n", 9f, FontStyle.Regular, 灰);
             }
             else if (editor.Count == 0 && why2.Length > 0)
-                加(_detail, "（读不到编辑器原文：" + why2 + "）\n", 9.5f, System.Drawing.FontStyle.Regular, 灰);
+                加(_detail, "（读不到编辑器原文：" + why2 + "）\n", 9.5f, FontStyle.Regular, 灰);
             // 下：对应的 J 行（YDWE 注入行已略）+ 逐行编辑器写法
             if (editor.Count == 0)
             {
-                加(_detail, "\n这个包里没有 war3map.wtg（纯脚本图）—— 只能看脚本了。下面是对应的 J 行（YDWE 注入的局部变量维护行已略去）：\n", 10f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(40, 40, 40));
+                加(_detail, "\n这个包里没有 war3map.wtg（纯脚本图）—— 只能看脚本了。下面是对应的 J 行（YDWE 注入的局部变量维护行已略去）：\n", 10f, FontStyle.Bold, Color.FromArgb(40, 40, 40));
                 if (blks.Count == 0)
-                    加(_detail, "这条结论没有给出具体行号 —— 它的「存疑点」是触发器/节点的写法本身，看下面的证据与建议。\n", 10f, System.Drawing.FontStyle.Regular, 灰);
+                    加(_detail, "这条结论没有给出具体行号 —— 它的「存疑点」是触发器/节点的写法本身，看下面的证据与建议。\n", 10f, FontStyle.Regular, 灰);
                 else foreach (var blk in blks)
                 {
                     var keep = new List<int>(); var outs = new List<string[]>();
@@ -617,36 +617,36 @@ namespace War3MapCheck
                     string tag = shots.Count > 0
                         ? "▶ 第 " + keep[0] + "–" + keep[keep.Count - 1] + " 行（问题动作在第 " + string.Join("、", shots.ConvertAll(v => v.ToString()).ToArray()) + " 行）"
                         : "▶ 第 " + keep[0] + "–" + keep[keep.Count - 1] + " 行";
-                    加(_detail, "\n" + tag + "\n", 10.5f, System.Drawing.FontStyle.Bold, 红);
+                    加(_detail, "\n" + tag + "\n", 10.5f, FontStyle.Bold, 红);
                     for (int k = 0; k < keep.Count; k++)
                     {
-                        int ln = keep[k]; var is_red = blk.是红(ln); var cur = outs[k];
-                        加(_detail, is_red ? "  ★ " : "    ", 10f, System.Drawing.FontStyle.Bold, is_red ? 红 : 灰);
-                        加(_detail, cur[0] + "\n", is_red ? 10.5f : 10f, is_red ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular, is_red ? 红 : System.Drawing.Color.FromArgb(80, 80, 80));
+                        int ln = keep[k]; var isRed = blk.是红(ln); var cur = outs[k];
+                        加(_detail, isRed ? "  ★ " : "    ", 10f, FontStyle.Bold, isRed ? 红 : 灰);
+                        加(_detail, cur[0] + "\n", isRed ? 10.5f : 10f, isRed ? FontStyle.Bold : FontStyle.Regular, isRed ? 红 : Color.FromArgb(80, 80, 80));
                         for (int i = 1; i < cur.Length; i++)
-                            加(_detail, "      " + cur[i] + "\n", is_red ? 10f : 9.5f, is_red ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular, is_red ? 红 : System.Drawing.Color.FromArgb(80, 80, 80));
+                            加(_detail, "      " + cur[i] + "\n", isRed ? 10f : 9.5f, isRed ? FontStyle.Bold : FontStyle.Regular, isRed ? 红 : Color.FromArgb(80, 80, 80));
                     }
                 }
             }
-            加(_detail, "\n" + f.Severity + "　" + f.Category + "　" + f.Title + "\n", 10.5f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(30, 30, 30));
+            加(_detail, "\n" + f.Severity + "　" + f.Category + "　" + f.Title + "\n", 10.5f, FontStyle.Bold, Color.FromArgb(30, 30, 30));
             var tname = 工具.触发器名(f);
-            if (tname.Length > 0) 加(_detail, "编辑器触发器　" + tname + (f.TriggerRefs.Count > 1 ? "　（本条涉及 " + f.TriggerRefs.Count + " 个触发器）" : "") + "\n", 10f, System.Drawing.FontStyle.Regular, System.Drawing.Color.FromArgb(11, 93, 173));
+            if (tname.Length > 0) 加(_detail, "编辑器触发器　" + tname + (f.TriggerRefs.Count > 1 ? "　（本条涉及 " + f.TriggerRefs.Count + " 个触发器）" : "") + "\n", 10f, FontStyle.Regular, Color.FromArgb(11, 93, 173));
             // Translated evidence is preferred when present. Copying evidence uses the same rule.
             var ev = f.EvidenceCn.Length > 0 ? f.EvidenceCn : f.Evidence;
-            if (ev.Length > 0) 加(_detail, "\n证据\n" + ev + "\n", 10f, System.Drawing.FontStyle.Regular, System.Drawing.Color.FromArgb(30, 30, 30));
-            if (f.Advice.Length > 0) 加(_detail, "\n建议\n" + f.Advice + "\n", 10f, System.Drawing.FontStyle.Regular, System.Drawing.Color.FromArgb(120, 90, 20));
+            if (ev.Length > 0) 加(_detail, "\n证据\n" + ev + "\n", 10f, FontStyle.Regular, Color.FromArgb(30, 30, 30));
+            if (f.Advice.Length > 0) 加(_detail, "\n建议\n" + f.Advice + "\n", 10f, FontStyle.Regular, Color.FromArgb(120, 90, 20));
             // 可行性
             var fixable = 工具.单条可行性(f);
-            加(_detail, "\n", 10f, System.Drawing.FontStyle.Regular, 灰);
+            加(_detail, "\n", 10f, FontStyle.Regular, 灰);
             if (fixable.Length == 0)
             {
-                加(_detail, "→ 可以「只优化这一条」（改动落在工作副本上）\n", 10f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(20, 120, 60));
+                加(_detail, "→ 可以「只优化这一条」（改动落在工作副本上）\n", 10f, FontStyle.Bold, Color.FromArgb(20, 120, 60));
             }
             else
             {
-                加(_detail, "→ 不提供单条优化：" + fixable + "\n", 10f, System.Drawing.FontStyle.Regular, 灰);
+                加(_detail, "→ 不提供单条优化：" + fixable + "\n", 10f, FontStyle.Regular, 灰);
             }
-            if (File.Exists(map)) 加(_detail, "原图不动：改动只写在工作副本 " + Path.GetFileName(工具.工作副本路径(map)) + "\n", 9f, System.Drawing.FontStyle.Regular, 灰);
+            if (File.Exists(map)) 加(_detail, "原图不动：改动只写在工作副本 " + Path.GetFileName(工具.工作副本路径(map)) + "\n", 9f, FontStyle.Regular, 灰);
         }
 
         /// <summary>一行 JASS → 编辑器写法。YDWE 注入行返回空数组（调用方跳过）。</summary>
@@ -701,10 +701,10 @@ namespace War3MapCheck
                 if (names.Count == 1) target = names[0];
                 else
                 {
-                    using (var f2 = new 选目标弹窗(names))
+                    using (var d = new 选目标弹窗(names))
                     {
-                        if (f2.ShowDialog(this) != DialogResult.OK) return;
-                        target = f2.选中;
+                        if (d.ShowDialog(this) != DialogResult.OK) return;
+                        target = d.选中;
                     }
                 }
             }
@@ -716,9 +716,9 @@ namespace War3MapCheck
                     ? "只重排触发器「" + 工具.触发器名(f) + "」里的条件顺序（war3map.wtg，等长置换、行为等价）"
                     : "只给这条结论命中的 " + 工具.回调名(f).Count + " 个 UI 回调加/对齐重入守卫（war3map.j 侧）")
                 : "只把「指向 " + target + " 的派发点」从「无视条件」改成「检查条件」\n（war3map.wtg + 镜像 war3map.j；这会让该目标自己的重入锁真的生效）";
-            using (var f2 = new 只优化弹窗(类别, 工具.工作副本路径(map)))
+            using (var d = new 只优化弹窗(类别, 工具.工作副本路径(map)))
             {
-                if (f2.ShowDialog(this) != DialogResult.OK) return;
+                if (d.ShowDialog(this) != DialogResult.OK) return;
             }
             // _busy blocks a new analysis or fix until the fix callback clears it.
             _busy = true; _btnFixOne.Enabled = false;
@@ -843,7 +843,7 @@ namespace War3MapCheck
             {
                 var r = (object[])o;
                 _busy = false;
-                var list = r[0] as System.Collections.Generic.List<Finding>; var err = (string)r[1];
+                var list = r[0] as List<Finding>; var err = (string)r[1];
                 // 后台跑 hands back { false, message } when the analysis threw.
                 if (list == null) { _status.Text = "复检失败：" + err; _log.AppendText("复检（工作副本）失败：" + err + Environment.NewLine); return; }
                 bool 残 = false;

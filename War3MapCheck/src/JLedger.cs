@@ -7,16 +7,16 @@ namespace War3MapCheck
 {
     internal static class JLedger
     {
-        private static List<object> ParseArgs(String s, String typeKey)
+        private static List<object> ParseArgs(string s, string typeKey)
         {
             List<object> outv = new List<object>();
             if (s == null) return outv;
-            List<String> parts = new List<String>();
-            Int32 depth = 0, start = 0;
-            Boolean inStr = false;
-            for (Int32 i = 0; i < s.Length; i++)
+            List<string> parts = new List<string>();
+            int depth = 0, start = 0;
+            bool inStr = false;
+            for (int i = 0; i < s.Length; i++)
             {
-                Char c = s[i];
+                char c = s[i];
                 // Inside a string literal (with its backslash escapes) nothing counts.
                 if (inStr) { if (c == '\\') i++; else if (c == '"') inStr = false; }
                 else if (c == '"') inStr = true;
@@ -33,9 +33,9 @@ namespace War3MapCheck
             // This condition is always true, so the text after the last comma is always kept. An
             // empty tail is dropped by the length check below.
             if (start <= s.Length) parts.Add(s.Substring(start));
-            foreach (String raw in parts)
+            foreach (string raw in parts)
             {
-                String item = raw.Trim();
+                string item = raw.Trim();
                 if (item.Length == 0) continue;
                 Match cm = ReCallOnly.Match(item);
                 // An argument that is a whole call, such as "Foo(x)", becomes a nested item of its
@@ -53,7 +53,7 @@ namespace War3MapCheck
             return outv;
         }
 
-        private static String StripParen(String s)
+        private static string StripParen(string s)
         {
             s = s.Trim();
             // Removes only one outer pair, and only when the text both starts with "(" and ends
@@ -63,7 +63,7 @@ namespace War3MapCheck
             return s;
         }
 
-        private static WtgEca MkEca(String typeKey, String name, List<object> args)
+        private static WtgEca MkEca(string typeKey, string name, List<object> args)
         {
             return new WtgEca
             {
@@ -75,9 +75,9 @@ namespace War3MapCheck
             };
         }
 
-        private static String NormEvent(String n)
+        private static string NormEvent(string n)
         {
-            String s = n;
+            string s = n;
             // Removes a leading "YDWE" and a trailing "Null". For example,
             // "YDWETriggerRegisterXNull" becomes "TriggerRegisterX".
             if (s.StartsWith("YDWE", StringComparison.Ordinal)) s = s.Substring(4);
@@ -85,12 +85,12 @@ namespace War3MapCheck
             return s;
         }
 
-        private static WtgEcaList L(String label)
+        private static WtgEcaList NewList(string label)
         {
             return new WtgEcaList { Label = label };
         }
 
-        public static WtgFile Build(String[] lines, String path)
+        public static WtgFile Build(string[] lines, string path)
         {
             WtgFile wf = new WtgFile();
             wf.Path = path;
@@ -101,8 +101,8 @@ namespace War3MapCheck
                 // non-null result, so this parse only runs when that call returns null.
                 if (WtgLoader.LoadTriggerData() != null) return wf;
 
-                HashSet<String> initSet = new HashSet<String>(StringComparer.Ordinal);
-                for (Int32 i = 0; i < lines.Length; i++)
+                HashSet<string> initSet = new HashSet<string>(StringComparer.Ordinal);
+                for (int i = 0; i < lines.Length; i++)
                 {
                     if (lines[i].StartsWith("function RunInitializationTriggers", StringComparison.Ordinal))
                     {
@@ -110,7 +110,7 @@ namespace War3MapCheck
                         // stops at the first endfunction. initSet only collects the gg_trg_ names
                         // run through ConditionalTriggerExecute, and nothing further down reads
                         // it.
-                        for (Int32 j = i; j < lines.Length && j < i + 200; j++)
+                        for (int j = i; j < lines.Length && j < i + 200; j++)
                         {
                             if (lines[j].StartsWith("endfunction", StringComparison.Ordinal)) break;
                             Match m = Regex.Match(lines[j], @"ConditionalTriggerExecute\s*\(\s*(gg_trg_[A-Za-z0-9_]+)\s*\)");
@@ -120,31 +120,31 @@ namespace War3MapCheck
                     }
                 }
 
-                List<Int32> hdrLine = new List<Int32>();
-                List<String> hdrName = new List<String>();
-                for (Int32 i = 0; i < lines.Length; i++)
+                List<int> hdrLine = new List<int>();
+                List<string> hdrName = new List<string>();
+                for (int i = 0; i < lines.Length; i++)
                 {
                     Match m = ReHeader.Match(lines[i]);
                     if (m.Success) { hdrLine.Add(i); hdrName.Add(m.Groups[1].Value); }
                 }
 
-                for (Int32 ti = 0; ti < hdrLine.Count; ti++)
+                for (int ti = 0; ti < hdrLine.Count; ti++)
                 {
-                    Int32 start = hdrLine[ti];
+                    int start = hdrLine[ti];
                     // Each trigger block runs from its "// Trigger:" header up to the next header.
                     // The last one stops at the generated InitCustomTriggers or at a "//*****"
                     // section banner, so the registration, player setup and main functions after
                     // the final trigger are not counted as part of it.
-                    Int32 end = (ti + 1 < hdrLine.Count) ? hdrLine[ti + 1] : lines.Length;
+                    int end = (ti + 1 < hdrLine.Count) ? hdrLine[ti + 1] : lines.Length;
                     if (ti + 1 == hdrLine.Count)
-                        for (Int32 j = start + 1; j < end; j++)
+                        for (int j = start + 1; j < end; j++)
                             if (lines[j].StartsWith("function InitCustomTriggers", StringComparison.Ordinal) || lines[j].StartsWith("//*****", StringComparison.Ordinal)) { end = j; break; }
 
-                    HashSet<String> conds = new HashSet<String>(StringComparer.Ordinal);
+                    HashSet<string> conds = new HashSet<string>(StringComparer.Ordinal);
                     // Collects the names of functions passed to TriggerAdd(Action|Condition) on
                     // ydl_trigger. Lines inside those functions are skipped later, so the body of
                     // a sub-trigger is not merged into this trigger's actions.
-                    for (Int32 j = start; j < end; j++)
+                    for (int j = start; j < end; j++)
                         foreach (Match m in Regex.Matches(lines[j], @"TriggerAdd(?:Action|Condition)\s*\(\s*ydl_trigger\s*,[^;]*?function\s+([A-Za-z0-9_]+)"))
                             conds.Add(m.Groups[1].Value);
 
@@ -153,26 +153,26 @@ namespace War3MapCheck
                     t.Name = hdrName[ti];
                     t.Category = "";
                     t.CategoryId = 0;
-                    WtgEcaList evLists = L("事件");
-                    WtgEcaList conLists = L("条件");
-                    WtgEcaList actLists = L("动作");
+                    WtgEcaList evLists = NewList("事件");
+                    WtgEcaList conLists = NewList("条件");
+                    WtgEcaList actLists = NewList("动作");
 
-                    Boolean inBuiltin = false;
-                    String curFunc = "";
-                    String condBlock = "";
-                    String subCalled = null;
-                    Boolean curCallCheck = false;
+                    bool inBuiltin = false;
+                    string curFunc = "";
+                    string condBlock = "";
+                    string subCalled = null;
+                    bool curCallCheck = false;
 
                     StringBuilder desb = new StringBuilder();
                     // The description is taken only from the comment lines straight after the
                     // header, at most seven of them. It stops at the first non-comment line or a
                     // "//=" separator, and drops lines containing the generator's banner texts.
-                    for (Int32 j = start + 1; j < end && j < start + 8; j++)
+                    for (int j = start + 1; j < end && j < start + 8; j++)
                     {
-                        String body = lines[j].Trim();
+                        string body = lines[j].Trim();
                         if (body.StartsWith("//=", StringComparison.Ordinal)) break;
                         if (!body.StartsWith("//", StringComparison.Ordinal)) break;
-                        String cm = body.Substring(2).Trim();
+                        string cm = body.Substring(2).Trim();
                         if (cm.Length == 0) continue;
                         if (cm.Contains("自定义jass生成器")) continue;
                         if (cm.Contains("bug反馈群")) continue;
@@ -194,9 +194,9 @@ namespace War3MapCheck
                     HashSet<WtgEca> elseIfs = new HashSet<WtgEca>();
                     Func<List<WtgEca>> cur = delegate () { return ctx[ctx.Count - 1].Items; };
 
-                    for (Int32 j = start; j < end; j++)
+                    for (int j = start; j < end; j++)
                     {
-                        String ln = lines[j];
+                        string ln = lines[j];
 
                         Match fm = ReFunc.Match(ln);
                         if (fm.Success)
@@ -217,20 +217,20 @@ namespace War3MapCheck
                         MatchCollection regs = ReRegister.Matches(ln);
                         foreach (Match rm in regs)
                         {
-                            String name = rm.Groups[1].Value;
-                            Int32 parenIdx = rm.Index + rm.Length - 1;
-                            String argStr = GrabArgs(ln, parenIdx);
+                            string name = rm.Groups[1].Value;
+                            int parenIdx = rm.Index + rm.Length - 1;
+                            string argStr = GrabArgs(ln, parenIdx);
                             // Register calls inside an InitTrig function become events. Register
                             // calls anywhere else become actions, and both have a leading "YDWE"
                             // and a trailing "Null" removed from the name.
                             if (inBuiltin)
                             {
-                                String evName = NormEvent(name);
+                                string evName = NormEvent(name);
                                 evLists.Items.Add(MkEca("event", evName, ParseArgs(argStr, "call")));
                             }
                             else
                             {
-                                String actName = NormEvent(name);
+                                string actName = NormEvent(name);
                                 actLists.Items.Add(MkEca("action", actName, ParseArgs(argStr, "call")));
                             }
                         }
@@ -239,7 +239,7 @@ namespace War3MapCheck
                         // exactly "Conditions" does not. Lines of a *Conditions function are
                         // joined into condBlock and are not treated as actions. The register calls
                         // on the same line have already been recorded above.
-                        if (MW("Conditions", curFunc))
+                        if (HasSuffix("Conditions", curFunc))
                         {
                             condBlock = condBlock + " " + ln.Trim();
                             continue;
@@ -248,8 +248,8 @@ namespace War3MapCheck
                         Match ifHead = ReIfHead.Match(ln);
                         if (ifHead.Success)
                         {
-                            String cond = ifHead.Groups[1].Value;
-                            Boolean isElseIf = ln.TrimStart().StartsWith("elseif", StringComparison.Ordinal) && branchStack.Count > 0;
+                            string cond = ifHead.Groups[1].Value;
+                            bool isElseIf = ln.TrimStart().StartsWith("elseif", StringComparison.Ordinal) && branchStack.Count > 0;
                             if (isElseIf) { ctx.RemoveAt(ctx.Count - 1); ctx.Add(branchStack[branchStack.Count - 1].Children[2]); }
                             // Marks the next ydl_trigger execute as "检查条件". The flag stays set
                             // until a TriggerExecute or YDWEExecuteTriggerMultiple on ydl_trigger
@@ -261,7 +261,7 @@ namespace War3MapCheck
                             // with B as its argument, and B again as a separate item.
                             foreach (Match cm in ReFnCall.Matches(cond))
                             {
-                                String fnName = cm.Groups[1].Value;
+                                string fnName = cm.Groups[1].Value;
                                 if (KW.Contains(fnName)) continue;
                                 condArgs.Add(MkEca("condition", fnName, ParseArgs(GrabArgs(cond, cm.Index + cm.Length - 1), "call")));
                             }
@@ -270,10 +270,10 @@ namespace War3MapCheck
                             ifeca.Name = "IfThenElseMultiple";
                             ifeca.Title = WtgLoader.TitleOf("action", "IfThenElseMultiple");
                             ifeca.Count = 1;
-                            WtgEcaList conL = L("条件");
+                            WtgEcaList conL = NewList("条件");
                             foreach (WtgEca x in condArgs) conL.Items.Add(x);
-                            WtgEcaList thenL = L("动作");
-                            WtgEcaList elseL = L("否则");
+                            WtgEcaList thenL = NewList("动作");
+                            WtgEcaList elseL = NewList("否则");
                             ifeca.Children.Add(conL);
                             ifeca.Children.Add(thenL);
                             ifeca.Children.Add(elseL);
@@ -283,7 +283,7 @@ namespace War3MapCheck
                             if (isElseIf) elseIfs.Add(ifeca);
                             continue;
                         }
-                        String st = ln.Trim();
+                        string st = ln.Trim();
                         if (st == "else")
                         {
                             // An else or endif with no open if is ignored, so the bottom action
@@ -314,8 +314,8 @@ namespace War3MapCheck
                         // triggers rather than act.
                         if (sm.Success && !sm.Groups[1].Value.StartsWith("gg_trg_", StringComparison.Ordinal))
                         {
-                            String var = sm.Groups[1].Value.Trim();
-                            String rhs = sm.Groups[2].Value.Trim();
+                            string var = sm.Groups[1].Value.Trim();
+                            string rhs = sm.Groups[2].Value.Trim();
                             // Remembers which trigger ydl_trigger points to. The next execute on
                             // ydl_trigger records a call site to that trigger and clears it.
                             if (var == "ydl_trigger" && rhs.StartsWith("gg_trg", StringComparison.Ordinal))
@@ -355,9 +355,9 @@ namespace War3MapCheck
                         Match csm = ReCallStmt.Match(ln);
                         if (csm.Success)
                         {
-                            String fname = csm.Groups[1].Value;
-                            Int32 parenIdx = csm.Index + csm.Length - 1;
-                            String argStr = GrabArgs(ln, parenIdx);
+                            string fname = csm.Groups[1].Value;
+                            int parenIdx = csm.Index + csm.Length - 1;
+                            string argStr = GrabArgs(ln, parenIdx);
                             WtgEca eca = MkEca("action", fname, ParseArgs(argStr, "call"));
                             cur().Add(eca);
                             if (fname == "TriggerExecute" || fname == "YDWEExecuteTriggerMultiple")
@@ -386,11 +386,11 @@ namespace War3MapCheck
 
                     if (condBlock.Trim().Length > 0)
                     {
-                        String ex = condBlock;
-                        HashSet<String> seen = new HashSet<String>(StringComparer.Ordinal);
+                        string ex = condBlock;
+                        HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
                         foreach (Match cm in ReFnCall.Matches(ex))
                         {
-                            String fn = cm.Groups[1].Value;
+                            string fn = cm.Groups[1].Value;
                             if (KW.Contains(fn)) continue;
                             if (!seen.Add(fn)) continue;
                             conLists.Items.Add(MkEca("condition", fn, ParseArgs(GrabArgs(ex, cm.Index + cm.Length - 1), "call")));
@@ -419,7 +419,7 @@ namespace War3MapCheck
                         actLists.Items.Add(MkEca("action", "YDWERegisterTriggerMultiple", null));
                     t.Roots.Add(actLists);
 
-                    Int32 cnt = 0;
+                    int cnt = 0;
                     foreach (WtgEcaList l in t.Roots)
                         foreach (WtgEca e in l.Items) cnt += CountEca(e);
                     t.EcaCount = cnt;
@@ -437,13 +437,13 @@ namespace War3MapCheck
 
                 foreach (WtgTrigger t in wf.Triggers)
                 {
-                    HashSet<String> set = new HashSet<String>(StringComparer.Ordinal);
+                    HashSet<string> set = new HashSet<string>(StringComparer.Ordinal);
                     // Each caller counts at most once per callee. For example, a trigger that runs
                     // gg_trg_A three times adds 1 to CalledBy["gg_trg_A"].
-                    foreach (String s in t.Callees)
+                    foreach (string s in t.Callees)
                         if (set.Add(s))
                         {
-                            Int32 v;
+                            int v;
                             wf.CalledBy.TryGetValue(s, out v);
                             wf.CalledBy[s] = v + 1;
                         }
@@ -459,12 +459,12 @@ namespace War3MapCheck
             return wf;
         }
 
-        private static Boolean MW(String suffix, String s)
+        private static bool HasSuffix(string suffix, string s)
         {
             return s.Length > suffix.Length && s.EndsWith(suffix, StringComparison.Ordinal);
         }
 
-        private static void AddSite(WtgTrigger t, String calleeVar, String flag)
+        private static void AddSite(WtgTrigger t, string calleeVar, string flag)
         {
             WtgCallSite s = new WtgCallSite();
             s.CalleeVar = calleeVar;
@@ -472,17 +472,17 @@ namespace War3MapCheck
             t.CallSites.Add(s);
         }
 
-        private static Int32 CountEca(WtgEca e)
+        private static int CountEca(WtgEca e)
         {
-            Int32 n = 1;
+            int n = 1;
             // Counts a node, plus every call nested in its arguments, plus everything in its child
             // lists. For example, an if holding two actions and one condition counts as 4.
-            foreach (Object o in e.Args) { WtgEca c = o as WtgEca; if (c != null) n += CountEca(c); }
+            foreach (object o in e.Args) { WtgEca c = o as WtgEca; if (c != null) n += CountEca(c); }
             foreach (WtgEcaList l in e.Children) foreach (WtgEca c in l.Items) n += CountEca(c);
             return n;
         }
 
-        private static String DumpEcas(WtgEcaList l)
+        private static string DumpEcas(WtgEcaList l)
         {
             StringBuilder sb = new StringBuilder();
             foreach (WtgEca e in l.Items) DumpEca(sb, e);
@@ -492,7 +492,7 @@ namespace War3MapCheck
         private static void DumpEca(StringBuilder sb, WtgEca e)
         {
             sb.Append(e.Name).Append(' ');
-            foreach (Object o in e.Args)
+            foreach (object o in e.Args)
             {
                 WtgArg a = o as WtgArg;
                 if (a != null) sb.Append(a.Value).Append(' ');
@@ -506,11 +506,11 @@ namespace War3MapCheck
         /// p must point at the opening parenthesis. Returns the text up to the matching close. If
         /// the line ends before the parentheses balance, it returns the rest of the line.
         /// </summary>
-        private static String GrabArgs(String line, Int32 p)
+        private static string GrabArgs(string line, int p)
         {
-            Int32 depth = 0;
-            Boolean inStr = false;
-            for (Int32 k = p; k < line.Length; k++)
+            int depth = 0;
+            bool inStr = false;
+            for (int k = p; k < line.Length; k++)
             {
                 // Parentheses inside a string literal do not count.
                 if (inStr) { if (line[k] == '\\') k++; else if (line[k] == '"') inStr = false; }
@@ -532,7 +532,7 @@ namespace War3MapCheck
         private static readonly Regex ReFnCall = new Regex(@"\b([A-Za-z_][A-Za-z0-9_]*)\s*\(");
         private static readonly Regex ReIfHead = new Regex(@"^\s*(?:if|elseif)\b(.*?)\bthen\b");
         private static readonly Regex ReArgCode = new Regex(@"'[^']{1,4}'");
-        private static readonly HashSet<String> KW = new HashSet<String>(StringComparer.Ordinal)
+        private static readonly HashSet<string> KW = new HashSet<string>(StringComparer.Ordinal)
         {
             "if","then","else","elseif","endif","loop","endloop","exitwhen","set","call","return","function","endfunction","local","globals","endglobals","native","constant","takes","returns","and","or","not","true","false","null","array","type","extends","nothing","debug","elseif"
         };

@@ -74,11 +74,11 @@ namespace War3MapCheck
                 if (nm.Length == 0) continue;
                 // Returns the first section in Bridge.Sections order that matches, so if two names
                 // normalise to the same key, the earlier one wins.
-                if (nameeq(nm, key) || nameeq(nm, decap)) return nm;
+                if (NameMatches(nm, key) || NameMatches(nm, decap)) return nm;
             }
             return "";
         }
-        private static bool nameeq(string nm, string k)
+        private static bool NameMatches(string nm, string k)
         {
             return NameKey(nm) == k || nm == k;
         }

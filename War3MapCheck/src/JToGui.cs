@@ -757,7 +757,7 @@ namespace War3MapCheck
                 // trigger_key 为空（或只是括号说明）时从证据补回
                 if (hasBridge)
                 {
-                    List<TriggerBridge.Section> hit = SectionsIn(m, f.Title + "\n" + f.Evidence, 6);
+                    List<TriggerBridge.Section> hit = SectionsIn(m, f.Title + "\n" + f.Evidence, MaxRefs);
                     foreach (TriggerBridge.Section s in hit)
                         if (!f.TriggerRefs.Contains(s.Name)) f.TriggerRefs.Add(s.Name);
                     // The trigger key is filled only when it is empty or begins with "(", meaning

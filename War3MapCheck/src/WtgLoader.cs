@@ -48,7 +48,7 @@ namespace War3MapCheck
             { "YDWEForLoopLocVarMultiple", new[] { "动作" } },
             { "YDWETimerStartMultiple", new[] { "动作", "动作" } },
             { "YDWERegisterTriggerMultiple", new[] { "事件", "动作", "动作" } },
-            { "YDWEExecuteTriggerMultiple", new[] { "动作" } },
+            { FN_RUN, new[] { "动作" } },
             { FN_IF, new[] { "条件", "动作", "否则" } },
             { "ForLoopAMultiple", new[] { "动作" } },
             { "ForLoopBMultiple", new[] { "动作" } },

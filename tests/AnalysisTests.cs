@@ -8,7 +8,7 @@ namespace War3MapCheck.Tests
     {
         internal static Model Parse(string jass)
         {
-            var m = new Model { FilePath = "t.j", L = jass.Replace("\r\n", "\n").Split('\n') };
+            var m = new Model { FilePath = "t.j", Lines = jass.Replace("\r\n", "\n").Split('\n') };
             Parser.Build(m);
             return m;
         }
@@ -45,9 +45,9 @@ namespace War3MapCheck.Tests
             Assert.Equal(new[] { "Trig_A_Actions", "A_Later", "InitTrig_A" }, m.Funcs.Select(f => f.Name));
             var a = m.ByName["Trig_A_Actions"];
             Assert.Equal(1, a.Start); Assert.Equal(5, a.End); Assert.Equal(3, a.Body.Count);
-            Assert.Equal(1, a.C["locAdd"]); Assert.Equal(1, a.C["tmrAdd"]);
+            Assert.Equal(1, a.Counts["locAdd"]); Assert.Equal(1, a.Counts["tmrAdd"]);
             Assert.Equal(new[] { "A_Later" }, a.TimerChildren);
-            Assert.Equal(1, m.ByName["A_Later"].C["expTimerDel"]);
+            Assert.Equal(1, m.ByName["A_Later"].Counts["expTimerDel"]);
             var t = m.Triggers["gg_trg_A"];
             Assert.Equal("Trig_A_Actions", t.ActionFunc);
             Assert.Equal("A", t.Key);
@@ -76,7 +76,7 @@ namespace War3MapCheck.Tests
             var f = m.ByName["F"];
             Assert.Equal(2, f.BadLoopLine);                     // 外层 loop 没有自己的 exitwhen
             Assert.True(f.HasSelfRecursion); Assert.Equal(8, f.SelfRecLine);  // 注释里的调用不算
-            Assert.Equal(1, f.C["pa_l:grpAdd"]);
+            Assert.Equal(1, f.Counts["pa_l:grpAdd"]);
         }
 
         [Fact]
@@ -165,7 +165,7 @@ namespace War3MapCheck.Tests
             var perf = F.Where(f => f.Category == "卡顿" && f.Severity != "提示").Select(f => f.Severity + f.Title.Substring(0, 6)).OrderBy(x => x).ToList();
             Assert.Equal(new[] { "中危循环定时器周", "中危高频周期回调", "高危每次触发都新" }, perf);
             // 回调里销毁了自己的计时器 → 不再算永不停的运动计时器
-            F = Analyze(string.Join("\n", m.L).Replace("+ 5)\n", "+ 5)\n    call DestroyTimer(GetExpiredTimer())\n"), out m);
+            F = Analyze(string.Join("\n", m.Lines).Replace("+ 5)\n", "+ 5)\n    call DestroyTimer(GetExpiredTimer())\n"), out m);
             Assert.DoesNotContain(F, f => f.Title.StartsWith("每次触发都新"));
         }
 

@@ -145,7 +145,7 @@ namespace War3MapCheck.Tests
             Assert.Equal("", 工具.单条可行性(ui));
             var lock1 = new Finding { Title = "「无视条件」派发绕过了目标的重入锁：1 个目标", Evidence = "…\n  1. Boss_Drop（被「无视条件」派发 3 处）\n" };
             var m = AnalysisTests.Parse(TriggerTests.J);
-            m.Bridge = TriggerBridge.Build(m.L, WtgLoader.Load(WtgFile()));
+            m.Bridge = TriggerBridge.Build(m.Lines, WtgLoader.Load(WtgFile()));
             Assert.Equal(new[] { "Boss 掉落" }, 工具.派发目标(lock1, m));
             Assert.Equal("", 工具.单条可行性(lock1));
             Assert.Contains("仅建议", 工具.单条可行性(new Finding { Title = "函数直接调用自身（递归爆栈）" }));

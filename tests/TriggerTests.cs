@@ -87,10 +87,10 @@ namespace War3MapCheck.Tests
             string jp = Path.Combine(root, "map", "war3map.j");
             var m = AnalysisTests.Parse(File.ReadAllText(jp));
             m.FilePath = jp;
-            m.Wtg = withWtg ? WtgLoader.Load(Path.Combine(root, "map", "war3map.wtg")) : JLedger.Build(m.L, jp);
+            m.Wtg = withWtg ? WtgLoader.Load(Path.Combine(root, "map", "war3map.wtg")) : JLedger.Build(m.Lines, jp);
             Assert.True(m.Wtg.Ok, m.Wtg.Error);
             m.Obj = ObjTable.LoadFromNear(jp);
-            m.Bridge = TriggerBridge.Build(m.L, m.Wtg);
+            m.Bridge = TriggerBridge.Build(m.Lines, m.Wtg);
             F = new List<Finding>();
             Analyzer.Run(m, F);
             TriggerRules.Run(m, F);
@@ -111,7 +111,7 @@ namespace War3MapCheck.Tests
             Assert.Null(b.OfLine(37));                                         // //**** 之后不属于任何触发器块
             Assert.Null(b.OfFunc("main"));
             Assert.Same(b.ByName["Spawn"], b.OfVar("gg_trg_Spawn"));
-            var none = TriggerBridge.Build(m.L, null);
+            var none = TriggerBridge.Build(m.Lines, null);
             Assert.Equal(0, none.Matched); Assert.Equal("", none.Sections[0].Name);
         }
 

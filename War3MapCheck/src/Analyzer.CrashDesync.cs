@@ -222,11 +222,11 @@ namespace War3MapCheck
         }
         public static void Run(Model m, List<Finding> F)
         {
-            var tss = new List<TS>();
-            for (int i = 0; i < m.L.Length; i++) {
-                var mm = RX.TimerStart.Match(m.L[i]);
+            var tss = new List<TimerStartCall>();
+            for (int i = 0; i < m.Lines.Length; i++) {
+                var mm = RX.TimerStart.Match(m.Lines[i]);
                 if (!mm.Success) continue;
-                var t = new TS();
+                var t = new TimerStartCall();
                 t.Line = i + 1;
                 // If the period does not parse, pd stays 0. Such timers are kept out of the
                 // zero-period check only because Literal is false for them.
@@ -307,20 +307,20 @@ namespace War3MapCheck
                     // One finding is made per function, pointing at the first hit. The rest appear
                     // only as a count and up to 6 line numbers.
                     F.Add(Mk("异步", "高危", "本地分支(GetLocalPlayer)里执行了改变战局的操作（会导致玩家掉线）", info, f, unsafeLines[0],
-                        m.L[unsafeLines[0] - 1].Trim(),
+                        m.Lines[unsafeLines[0] - 1].Trim(),
                         "这段代码只在部分玩家的客户端上执行，但它的操作会被上传为同步数据，造成各客户端状态不一致 → 掉线。"
                       + "共 " + unsafeLines.Count + " 处（行 " + JoinInts(unsafeLines, 6) + "）。"
                       + "修法：把这类操作移到分支之外对全体玩家执行；如果只是想改本机表现（文字、声音、镜头、界面），改用对应的 *ToPlayer / ForPlayer 系列函数。"));
                 }
                 if (unsynLines.Count > 0) {
                     F.Add(Mk("异步", "中危", "判断条件里使用了各客户端不一致的取值（可能掉线）", info, f, unsynLines[0],
-                        m.L[unsynLines[0] - 1].Trim(),
+                        m.Lines[unsynLines[0] - 1].Trim(),
                         "镜头坐标 / IsUnitVisible 等返回值在不同客户端可能不同（计时器剩余时间不算：锁步模拟、各端一致），用它来决定是否执行同步逻辑会导致掉线。"
                       + "共 " + unsynLines.Count + " 处。若仅用于本机界面表现则安全。"));
                 }
                 if (localRetLines.Count > 0) {
                     F.Add(Mk("异步", "中危", "函数返回值依赖本机客户端（若被用作条件会掉线）", info, f, localRetLines[0],
-                        m.L[localRetLines[0] - 1].Trim(),
+                        m.Lines[localRetLines[0] - 1].Trim(),
                         "return 里用了 GetLocalPlayer，返回值会因客户端而异。如果这个函数被 Condition/Filter 引用，不同客户端就会在不同时机触发事件 → 掉线。"
                       + "共 " + localRetLines.Count + " 处。"));
                 }
@@ -334,7 +334,7 @@ namespace War3MapCheck
         }
 
         // ---------- 防崩图 ----------
-        private static void CheckCrash(Model m, List<Finding> F, List<TS> tss)
+        private static void CheckCrash(Model m, List<Finding> F, List<TimerStartCall> tss)
         {
             foreach (var t in tss) {
                 // Only literal periods of 0 or below are judged. A variable or expression period
@@ -343,10 +343,10 @@ namespace War3MapCheck
                     var fi = FindFunc(m, t.Line);
                     var info = Attr(m, fi);
                     if (t.Periodic) {
-                        F.Add(Mk("崩图", "高危", "周期为 0 的循环定时器（每帧触发/卡死风险）", info, fi, t.Line, m.L[t.Line - 1].Trim(),
+                        F.Add(Mk("崩图", "高危", "周期为 0 的循环定时器（每帧触发/卡死风险）", info, fi, t.Line, m.Lines[t.Line - 1].Trim(),
                             "TimerStart 的第 3 个参数为 true（周期模式）时，周期必须大于 0。周期为 0 会尽可能频繁触发（1.27 下约等于每帧一次），极易卡死或崩溃，请改为 0.01 以上。"));
                     } else {
-                        F.Add(Mk("崩图", "提示", "周期为 0 的一次性定时器（只执行一次，不是死循环）", info, fi, t.Line, m.L[t.Line - 1].Trim(),
+                        F.Add(Mk("崩图", "提示", "周期为 0 的一次性定时器（只执行一次，不是死循环）", info, fi, t.Line, m.Lines[t.Line - 1].Trim(),
                             "TimerStart 的第 3 个参数为 false（一次模式）时，周期 0 只是让它尽快执行一次，不会重复触发、不会死循环 —— 这是「把这段逻辑推迟到下一帧执行」的常见写法。真正要盯的是这个计时器句柄有没有被销毁：若每次执行都新建计时器却从不清除（YDWE 的「清除当前计时器」编译成 DestroyTimer(GetExpiredTimer())），它会随执行次数持续累积，由【泄露】分类的「计时器 Timer 未销毁」单独判定。若本意是循环，请把模式改成「周期」。"));
                     }
                 }
@@ -354,9 +354,9 @@ namespace War3MapCheck
             foreach (var f in m.Funcs) {
                 var fi = Attr(m, f);
                 if (f.HasSelfRecursion)
-                    F.Add(Mk("崩图", "高危", "函数直接调用自身（递归爆栈）", fi, f, f.SelfRecLine, m.L[f.SelfRecLine - 1].Trim(), "递归调用会让线程栈溢出并崩图，请改为循环或加入明确的终止条件。"));
+                    F.Add(Mk("崩图", "高危", "函数直接调用自身（递归爆栈）", fi, f, f.SelfRecLine, m.Lines[f.SelfRecLine - 1].Trim(), "递归调用会让线程栈溢出并崩图，请改为循环或加入明确的终止条件。"));
                 if (f.BadLoopLine >= 0)
-                    F.Add(Mk("崩图", "高危", "loop 循环里没有 exitwhen（死循环）", fi, f, f.BadLoopLine, m.L[f.BadLoopLine - 1].Trim(), "该 loop 块内找不到 exitwhen，一旦进入就会卡死地图。请补上退出条件。"));
+                    F.Add(Mk("崩图", "高危", "loop 循环里没有 exitwhen（死循环）", fi, f, f.BadLoopLine, m.Lines[f.BadLoopLine - 1].Trim(), "该 loop 块内找不到 exitwhen，一旦进入就会卡死地图。请补上退出条件。"));
                 for (int i = 0; i < f.Body.Count; i++) {
                     // Lines that also mention GetPlayerColor are exempt. The break means at most
                     // one finding per function.
@@ -389,14 +389,14 @@ namespace War3MapCheck
                     var mm = RX.ForGroupCb.Match(f.Body[i]);
                     if (mm.Success) {
                         FuncInfo cb;
-                        if (m.ByName.TryGetValue(mm.Groups[1].Value, out cb) && cb.C["wait"] > 0)
+                        if (m.ByName.TryGetValue(mm.Groups[1].Value, out cb) && cb.Counts["wait"] > 0)
                             F.Add(Mk("崩图", "中危", "ForGroup 遍历回调里含有等待(TriggerSleepAction/PolledWait)", fi, cb, cb.Start + 1, "回调函数: " + cb.Name, "在单位组遍历过程中等待会导致该次遍历被中断甚至崩服，请把等待移到遍历之外。"));
                     }
                 }
                 // Functions with 200 or more CreateUnit calls are reported. Functions that wait,
                 // or that are listed in OneTime, are exempt.
-                if (f.C["createUnit"] >= 200 && f.C["wait"] == 0 && !m.OneTime.Contains(f.Name))
-                    F.Add(Mk("崩图", "低危", "单个函数一次创建大量单位（可能触碰 op limit）", fi, f, f.Start + 1, "CreateUnit x" + f.C["createUnit"], "一次性创建数百个单位如果与其它重负载逻辑同帧叠加，可能触发线程操作数上限。建议分批或用计时器错开。"));
+                if (f.Counts["createUnit"] >= 200 && f.Counts["wait"] == 0 && !m.OneTime.Contains(f.Name))
+                    F.Add(Mk("崩图", "低危", "单个函数一次创建大量单位（可能触碰 op limit）", fi, f, f.Start + 1, "CreateUnit x" + f.Counts["createUnit"], "一次性创建数百个单位如果与其它重负载逻辑同帧叠加，可能触发线程操作数上限。建议分批或用计时器错开。"));
             }
             foreach (var t in m.Triggers.Values) {
                 if (t.ActionFunc.Length == 0) continue;
@@ -455,7 +455,7 @@ namespace War3MapCheck
             if (!m.ByName.TryGetValue(fnName, out f)) return 0;
             // Functions reached along several paths are counted once because of seen. The total is
             // therefore a sum over distinct functions within depth, not over calls.
-            int total = f.C.ContainsKey(key) ? f.C[key] : 0;
+            int total = f.Counts.ContainsKey(key) ? f.Counts[key] : 0;
             foreach (var c in f.TimerChildren) total += ChainCount(m, c, key, depth - 1, seen);
             foreach (var e in f.ExecTriggers) {
                 TriggerInfo t;

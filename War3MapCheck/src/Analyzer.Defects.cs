@@ -27,7 +27,7 @@ namespace War3MapCheck
             // line is attributed to that trigger until the next such assignment. Lines before the
             // first assignment are ignored.
             string trig = null;
-            foreach (string raw in m.L)
+            foreach (string raw in m.Lines)
             {
                 var mm = Regex.Match(raw, @"set\s+ydl_trigger\s*=\s*(gg_trg_[A-Za-z0-9_]+)");
                 if (mm.Success) { trig = mm.Groups[1].Value; continue; }
@@ -113,7 +113,7 @@ namespace War3MapCheck
                     if (saves.Contains(key) || feed.Contains(key) || seen.Contains(key)) continue;
                     // A read with line 0 gives an empty source text. Such a read passes the YDHT /
                     // udg_Hash_ filter and is always reported.
-                    string src = (rd.Value >= 1 && rd.Value <= m.L.Length) ? m.L[rd.Value - 1] : "";
+                    string src = (rd.Value >= 1 && rd.Value <= m.Lines.Length) ? m.Lines[rd.Value - 1] : "";
                     if (src.Contains("YDHT") || src.Contains("udg_Hash_")) continue;
                     seen.Add(key); danglingR.Add(rd);
                 }

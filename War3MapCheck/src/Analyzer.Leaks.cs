@@ -30,7 +30,7 @@ namespace War3MapCheck
                 foreach (var ht in Types)
                 {
                     // A missing counter key means zero.
-                    int net = fn.C.ContainsKey(ht.Key) ? fn.C[ht.Key] : 0;
+                    int net = fn.Counts.ContainsKey(ht.Key) ? fn.Counts[ht.Key] : 0;
                     // 扣掉存进托管结构 / 哈希表的句柄
                     net = net - CountSavedToManaged(fn, ht, ownedKeys);
                     // Timers started inside loops and hooked triggers are not counted as created.
@@ -39,8 +39,8 @@ namespace War3MapCheck
                     // The subtractions above can overshoot, so net is clamped to zero before
                     // destroys are taken off.
                     if (net < 0) net = 0;
-                    int del = fn.C.ContainsKey(ht.DelKey) ? fn.C[ht.DelKey] : 0;
-                    int extra = (ht.ExtraKey != null && fn.C.ContainsKey(ht.ExtraKey)) ? fn.C[ht.ExtraKey] : 0;
+                    int del = fn.Counts.ContainsKey(ht.DelKey) ? fn.Counts[ht.DelKey] : 0;
+                    int extra = (ht.ExtraKey != null && fn.Counts.ContainsKey(ht.ExtraKey)) ? fn.Counts[ht.ExtraKey] : 0;
                     int diff = net - del - extra;
                     if (diff > 0)
                     {
@@ -63,7 +63,7 @@ namespace War3MapCheck
                             if (excess <= 0) continue;             // 折算后无累积泄漏
                         }
                         // A texttag given a lifespan in the same function is not reported.
-                        if (ht.Key == "ttAdd" && fn.C["ttLife"] > 0) continue;
+                        if (ht.Key == "ttAdd" && fn.Counts["ttLife"] > 0) continue;
                         // 一次性函数 / InitTrig 函数里建的触发器不报
                         if (ht.Key == "trgAdd" && (m.OneTime.Contains(fn.Name) || fn.Name.StartsWith("InitTrig"))) continue;
                         if (excess > 0)
@@ -99,7 +99,7 @@ namespace War3MapCheck
                             // The fold note only appears when mutually exclusive branches actually
                             // reduced the count.
                             string foldNote = (curEff < net) ? "；注：原始有 " + net + " 处创建，其中大部分位于互斥分支链（如 if 单位类型==xxx），已按“每次只走一支”折算为 " + curEff + " 个" : "";
-                            string loopNote = (fn.C.ContainsKey("pa_l:" + ht.Key) && fn.C["pa_l:" + ht.Key] > 0) ? "；且位于 loop 循环内，实际数量还会乘以循环次数" : "";
+                            string loopNote = (fn.Counts.ContainsKey("pa_l:" + ht.Key) && fn.Counts["pa_l:" + ht.Key] > 0) ? "；且位于 loop 循环内，实际数量还会乘以循环次数" : "";
                             string advice =
                                 "创建后未销毁: " + ht.Name + " 每次执行约 " + excess + " 个" + site + "。" +
                                 "修法：创建时把句柄存进全局变量或哈希表，在离开/结束/重建前先销毁旧的" +
@@ -225,7 +225,7 @@ namespace War3MapCheck
         {
             // This check comes first, so an expiring-timer callback reports 0 even if a periodic
             // chain reaches it.
-            if (fn.C.ContainsKey("expTimerDel") && fn.C["expTimerDel"] > 0)
+            if (fn.Counts.ContainsKey("expTimerDel") && fn.Counts["expTimerDel"] > 0)
             {
                 note = "该函数执行时会「清除当前计时器」→ 判定型回调只跑一次，不计入持续累积";
                 return 0.0;

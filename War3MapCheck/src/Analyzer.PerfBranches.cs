@@ -53,7 +53,7 @@ namespace War3MapCheck
                     foreach (Match x in RX.CondFuncRef.Matches(ln))
                     {
                         FuncInfo cb;
-                        if (!m.ByName.TryGetValue(x.Groups[1].Value, out cb) || cb.C["wait"] == 0) continue;
+                        if (!m.ByName.TryGetValue(x.Groups[1].Value, out cb) || cb.Counts["wait"] == 0) continue;
                         F.Add(Mk("崩图", "中危", "条件 / 过滤函数里含有等待(TriggerSleepAction/PolledWait)", Attr(m, f), cb, cb.Start + 1, "回调函数: " + cb.Name,
                             "Condition / Filter 回调里不能等待：等待会让该线程直接中止，条件的返回值丢失，选取或判定就此中断。请把等待挪到动作里。"));
                     }
@@ -62,19 +62,19 @@ namespace War3MapCheck
         }
 
         // ---------- 卡顿 ----------
-        private static void CheckPerf(Model m, List<Finding> F, List<TS> tss)
+        private static void CheckPerf(Model m, List<Finding> F, List<TimerStartCall> tss)
         {
             foreach (var t in tss)
             {
                 if (!t.Periodic || !t.Literal || t.Period <= 0) continue;
                 var fi = FindFunc(m, t.Line);
                 if (t.Period < 0.01)
-                    F.Add(Mk("卡顿", "中危", "循环定时器周期过短（" + t.Period.ToString("0.####", CultureInfo.InvariantCulture) + " 秒，每秒超过 100 次）", Attr(m, fi), fi, t.Line, m.L[t.Line - 1].Trim(),
+                    F.Add(Mk("卡顿", "中危", "循环定时器周期过短（" + t.Period.ToString("0.####", CultureInfo.InvariantCulture) + " 秒，每秒超过 100 次）", Attr(m, fi), fi, t.Line, m.Lines[t.Line - 1].Trim(),
                         "引擎一帧约 0.01 秒，更短的周期只会在同一帧里连跑多次，白白占用 CPU。运动/刷新类计时器 0.02~0.03 秒已经足够流畅。"));
                 // 每次触发都新开一个循环计时器、回调又在挪单位，却从不销毁 → 越跑越多，越来越卡
                 if (fi != null && (m.Repeated.Contains(fi.Name) || m.HotReach.Contains(fi.Name)) && IsMotionDriven(m, t.Fn, 3, new HashSet<string>(StringComparer.Ordinal))
-                    && ChainCount(m, t.Fn, "tmrDel", 3, new HashSet<string>(StringComparer.Ordinal)) == 0 && fi.C.ContainsKey("tmrAdd"))
-                    F.Add(Mk("卡顿", "高危", "每次触发都新开一个循环运动计时器，且回调链里从不销毁", Attr(m, fi), fi, t.Line, m.L[t.Line - 1].Trim(),
+                    && ChainCount(m, t.Fn, "tmrDel", 3, new HashSet<string>(StringComparer.Ordinal)) == 0 && fi.Counts.ContainsKey("tmrAdd"))
+                    F.Add(Mk("卡顿", "高危", "每次触发都新开一个循环运动计时器，且回调链里从不销毁", Attr(m, fi), fi, t.Line, m.Lines[t.Line - 1].Trim(),
                         "回调 " + t.Fn + " 每 " + t.Period.ToString("0.###", CultureInfo.InvariantCulture) + " 秒移动一次单位，但它和它的后续回调里都没有 DestroyTimer：触发几次就叠几个永不停的计时器，运算量越积越大。请在运动结束时 PauseTimer + DestroyTimer(GetExpiredTimer())。"));
             }
             // 周期 ≤ 0.05 秒的回调（计时器或周期事件）里枚举单位组：每秒几十次全图选取
@@ -157,7 +157,7 @@ namespace War3MapCheck
         }
 
         // 销毁的是「交过来的」句柄（全局、哈希表、GetExpiredTimer() 等）的次数；
-        // 本函数自己建进局部变量又自己销毁的那些已在 fn.C 里抵掉，不再算
+        // 本函数自己建进局部变量又自己销毁的那些已在 fn.Counts 里抵掉，不再算
         private static int DelCount(FuncInfo f, string delKey)
         {
             Regex del, add;
@@ -181,7 +181,7 @@ namespace War3MapCheck
         private static bool NeedsPath(FuncInfo fn)
         {
             bool creates = false;
-            foreach (var kv in fn.C) if (kv.Key.EndsWith("Add", StringComparison.Ordinal) && !kv.Key.StartsWith("pa_l:", StringComparison.Ordinal) && kv.Value > 1) creates = true;
+            foreach (var kv in fn.Counts) if (kv.Key.EndsWith("Add", StringComparison.Ordinal) && !kv.Key.StartsWith("pa_l:", StringComparison.Ordinal) && kv.Value > 1) creates = true;
             return creates && fn.Body.Exists(l => RX.IfHead.IsMatch(l));
         }
 

@@ -230,7 +230,7 @@ namespace War3MapCheck
         }
         private static string _rateNote = "";
         public static int LastDepth = -1;
-        private class TS { public int Line; public double Period; public bool Periodic; public bool Literal; public string Fn = ""; }
+        private class TimerStartCall { public int Line; public double Period; public bool Periodic; public bool Literal; public string Fn = ""; }
         private class HType { public string Key = "", Name = "", DelKey = "", ExtraKey; public bool Handoff; }
         /// <summary>
         /// Each entry pairs a create key with its delete key. ExtraKey is set only for Location.

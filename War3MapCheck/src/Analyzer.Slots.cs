@@ -572,7 +572,7 @@ namespace War3MapCheck
             {
                 bool defined = false;
                 bool called = false;
-                foreach (string line in m.L)
+                foreach (string line in m.Lines)
                 {
                     // Defined means a line starting "function <name> takes"; called means
                     // "<name>(" anywhere, which also matches the definition's own line only if it

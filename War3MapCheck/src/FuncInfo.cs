@@ -13,7 +13,7 @@ namespace War3MapCheck
         public List<string> TimerChildren = new List<string>();
         public List<string> ExecTriggers = new List<string>();
         // 计数器：wait / createUnit / ttLife 总是在，其余（locAdd、grpDel、pa_l:… 等）出现才有
-        public Dictionary<string, int> C = new Dictionary<string, int>(StringComparer.Ordinal) { { "wait", 0 }, { "createUnit", 0 }, { "ttLife", 0 } };
+        public Dictionary<string, int> Counts = new Dictionary<string, int>(StringComparer.Ordinal) { { "wait", 0 }, { "createUnit", 0 }, { "ttLife", 0 } };
         public bool HasSelfRecursion;
         public int SelfRecLine;
         public int BadLoopLine = -1;

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 namespace War3MapCheck
 {
-    // 一份脚本的分析模型：Parser.Build 按 L 填函数/触发器/调用关系，再挂上 wtg、对象数据与桥接。
+    // 一份脚本的分析模型：Parser.Build 按 Lines 填函数/触发器/调用关系，再挂上 wtg、对象数据与桥接。
     internal class Model
     {
         public string FilePath = "";
-        public string[] L = new string[0];
+        public string[] Lines = new string[0];
         public List<FuncInfo> Funcs = new List<FuncInfo>();
         public Dictionary<string, FuncInfo> ByName = new Dictionary<string, FuncInfo>(StringComparer.Ordinal);
         public Dictionary<string, TriggerInfo> Triggers = new Dictionary<string, TriggerInfo>(StringComparer.Ordinal);

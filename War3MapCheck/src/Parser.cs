@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace War3MapCheck
 {
-    // JASS 脚本解析：按 m.L 填出函数、触发器、调用关系和各类计数。
+    // JASS 脚本解析：按 m.Lines 填出函数、触发器、调用关系和各类计数。
     internal static class Parser
     {
         private static readonly Regex NameCall = new Regex(@"\b([A-Za-z_][A-Za-z0-9_]*)\s*\(", RegexOptions.Compiled);
@@ -34,9 +34,9 @@ namespace War3MapCheck
         private static void ReadFuncs(Model m)
         {
             FuncInfo cur = null;
-            for (int i = 0; i < m.L.Length; i++)
+            for (int i = 0; i < m.Lines.Length; i++)
             {
-                string ln = m.L[i];
+                string ln = m.Lines[i];
                 if (cur == null)
                 {
                     var fm = RX.FuncStart.Match(ln);
@@ -56,7 +56,7 @@ namespace War3MapCheck
         private static void Inc(FuncInfo f, string key, int n)
         {
             if (n <= 0) return;
-            int v; f.C.TryGetValue(key, out v); f.C[key] = v + n;
+            int v; f.Counts.TryGetValue(key, out v); f.Counts[key] = v + n;
         }
 
         private static void AddOnce(List<string> l, string s) { if (!l.Contains(s)) l.Add(s); }
@@ -148,7 +148,7 @@ namespace War3MapCheck
         private static void ReadTriggers(Model m)
         {
             var periodic = new Dictionary<string, double>(StringComparer.Ordinal);
-            foreach (string raw in m.L)
+            foreach (string raw in m.Lines)
             {
                 string ln = StripComment(raw);
                 var cm = TrigCreate.Match(ln);

@@ -953,7 +953,7 @@ namespace War3MapCheck
             try { text = ReadSmart(path); }
             catch (Exception e) { Console.WriteLine("QA FAIL: 读取失败 " + e.Message); return 2; }
             string[] lines = text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
-            var model = new Model { FilePath = path, L = lines };
+            var model = new Model { FilePath = path, Lines = lines };
             Parser.Build(model);
             var found = new List<Finding>();
             Analyzer.Run(model, found);
@@ -1078,15 +1078,15 @@ namespace War3MapCheck
                     jpath = pack.JPath;
                 }
                 string[] ln = ReadSmart(jpath).Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
-                var m = new Model { FilePath = jpath, L = ln };
+                var m = new Model { FilePath = jpath, Lines = ln };
                 Parser.Build(m);
                 m.Obj = pack != null && pack.Obj != null ? pack.Obj : ObjTable.LoadFromNear(jpath);
                 string wtg = pack != null && pack.WtgPath.Length > 0 ? pack.WtgPath : WtgLoader.FindWtg(jpath);
                 if (wtg != null) { var wf = WtgLoader.Load(wtg); if (wf != null && wf.Ok) m.Wtg = wf; }
                 // As in RunOne, when there is no usable wtg the trigger model is synthesized from
                 // the script.
-                if (m.Wtg == null) { var jw = JLedger.Build(m.L, jpath); if (jw != null && jw.Ok) m.Wtg = jw; }
-                m.Bridge = TriggerBridge.Build(m.L, m.Wtg);
+                if (m.Wtg == null) { var jw = JLedger.Build(m.Lines, jpath); if (jw != null && jw.Ok) m.Wtg = jw; }
+                m.Bridge = TriggerBridge.Build(m.Lines, m.Wtg);
                 note = jpath + "（触发器 " + (m.Wtg != null ? m.Wtg.Triggers.Count : 0) + " 个，桥接对上 " + (m.Bridge != null ? m.Bridge.Matched : 0) + "）";
                 // 没保留的解包目录用完清理（模型已全部读进内存），同 RunMap
                 if (pack != null && !pack.Kept) { try { Directory.Delete(pack.UnpackDir, true); } catch { } }
@@ -1108,7 +1108,7 @@ namespace War3MapCheck
             string[] lines = text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
             Console.WriteLine("总行数: " + lines.Length);
 
-            var model = new Model { FilePath = path, L = lines };
+            var model = new Model { FilePath = path, Lines = lines };
             // Source kind, path and notes are copied only when the script came from a pack. The
             // notes are joined with full-width separators.
             if (pack != null) { model.SrcKind = pack.SrcKind; model.SrcPath = pack.MapPath; model.SrcNote = pack.SrcNote + (pack.Notes.Length > 0 ? "　|　" + string.Join("　|　", pack.Notes) : ""); }
@@ -1140,7 +1140,7 @@ namespace War3MapCheck
             if (model.Wtg == null || !model.Wtg.Ok)
             {
                 string lost = model.Wtg != null ? model.Wtg.Error : "";
-                var jw = JLedger.Build(model.L, path);
+                var jw = JLedger.Build(model.Lines, path);
                 if (jw != null && jw.Ok)
                 {
                     model.Wtg = jw;
@@ -1166,7 +1166,7 @@ namespace War3MapCheck
             else { Console.WriteLine("(没找到 table\\*.ini 与标准名称表，本次不做名称解析)"); model.Obj = null; }
             Console.WriteLine("分析中...");
             // 把 JASS 里的触发器块与编辑器的触发器按名字接上桥
-            model.Bridge = TriggerBridge.Build(model.L, model.Wtg);
+            model.Bridge = TriggerBridge.Build(model.Lines, model.Wtg);
             Console.WriteLine("触发器桥接: J 侧 " + model.Bridge.Sections.Count + " 个触发器块，与编辑器对上 " + model.Bridge.Matched + " / " + model.Bridge.WtgTotal);
             var found = new List<Finding>();
             Analyzer.Run(model, found);

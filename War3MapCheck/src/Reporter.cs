@@ -110,7 +110,7 @@ namespace War3MapCheck
             foreach (string k in ExemptKinds) if (!shown.Contains(k) && Array.IndexOf(Exempt.KINDS, k) >= 0) sb.Append(KindBox(k, 0));
             sb.Append("</details>\n");
 
-            sb.Append("<h2>一、概况</h2><p>总行数 ").Append(m.L.Length).Append("，函数 ").Append(m.Funcs.Count)
+            sb.Append("<h2>一、概况</h2><p>总行数 ").Append(m.Lines.Length).Append("，函数 ").Append(m.Funcs.Count)
               .Append("，J 侧触发器 ").Append(m.Triggers.Count).Append("；结论 ").Append(order.Count).Append(" 条。</p>\n");
             int ci = 0, idx = 0;
             foreach (string c in cats)

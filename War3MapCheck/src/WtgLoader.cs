@@ -338,7 +338,7 @@ namespace War3MapCheck
 
         // ---------- 二进制解读（字节流逐字段读） ----------
 
-        class R
+        class Reader
         {
             public byte[] B = new byte[0];
             public int I;
@@ -369,7 +369,7 @@ namespace War3MapCheck
         /// This is shared reader state. Load replaces it for each file, so concurrent loads would
         /// corrupt each other's position.
         /// </summary>
-        static R r = new R();
+        static Reader r = new Reader();
 
         // ---------- 读取单个参数 ----------
         //
@@ -1033,7 +1033,7 @@ namespace War3MapCheck
                 string loadErr = LoadTriggerData();
                 if (loadErr != null) { res.Error = loadErr; return res; }
                 var bytes = File.ReadAllBytes(wtgPath);
-                r = new R();
+                r = new Reader();
                 r.B = bytes; r.I = 0;
 
                 var magic = r.C4(); int version = r.I32();

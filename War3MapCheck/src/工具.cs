@@ -138,7 +138,7 @@ namespace War3MapCheck
         {
             var m = 上下文模型(map);
             why = m == null ? _ctxNote : "";
-            return m != null ? m.L : new string[0];
+            return m != null ? m.Lines : new string[0];
         }
 
         // 结论点名的行（Line + Sites）按所在函数切成块
@@ -157,7 +157,7 @@ namespace War3MapCheck
             foreach (int ln in lines)
             {
                 var fn = Analyzer.FindFunc(m, ln);
-                int a = fn != null ? fn.Start : Math.Max(1, ln - 3), b = fn != null ? fn.End : Math.Min(m.L.Length, ln + 3);
+                int a = fn != null ? fn.Start : Math.Max(1, ln - 3), b = fn != null ? fn.End : Math.Min(m.Lines.Length, ln + 3);
                 var blk = res.Find(x => x.起 == a);
                 if (blk == null) res.Add(blk = new 代码块 { 起 = a, 止 = b });
                 blk.红行.Add(ln);

@@ -433,33 +433,33 @@ namespace War3MapCheck
         { if (a.Length != b.Length) return false; for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false; return true; }
         private static int CardNum(string html, string label)
         {
-            var m = System.Text.RegularExpressions.Regex.Match(html, @"<div class=""card[^""]*""><b>(\d+)</b><span>" + System.Text.RegularExpressions.Regex.Escape(label) + "</span>");
+            var m = Regex.Match(html, @"<div class=""card[^""]*""><b>(\d+)</b><span>" + Regex.Escape(label) + "</span>");
             // Each card returns -1 when it is missing. Sum4 compares totals, so a missing card
             // still changes the sum.
             if (!m.Success) return -1; return int.Parse(m.Groups[1].Value);
         }
         private static int Sum4(string html) { return CardNum(html, "高危") + CardNum(html, "中危") + CardNum(html, "低危") + CardNum(html, "提示"); }
         private static int IgnoredCount(string html)
-        { var m = System.Text.RegularExpressions.Regex.Match(html, @"本次已忽略 (\d+) 条"); if (!m.Success) return -1; return int.Parse(m.Groups[1].Value); }
+        { var m = Regex.Match(html, @"本次已忽略 (\d+) 条"); if (!m.Success) return -1; return int.Parse(m.Groups[1].Value); }
         private static string FirstTitle(string html)
-        { var m = System.Text.RegularExpressions.Regex.Match(html, @"<span class=""ttl"">(.*?)</span>"); if (!m.Success) return ""; return m.Groups[1].Value; }
+        { var m = Regex.Match(html, @"<span class=""ttl"">(.*?)</span>"); if (!m.Success) return ""; return m.Groups[1].Value; }
         private static int LeakCards(string html)
-        { return System.Text.RegularExpressions.Regex.Matches(html, "data-cat=\"泄露\" data-idx=\"").Count; }
+        { return Regex.Matches(html, "data-cat=\"泄露\" data-idx=\"").Count; }
         /// <summary>
         /// A block runs until the next finding card, the next h2 heading or the end of the page.
         /// </summary>
         private static string BlockOf(string html, string idx)
-        { var m = System.Text.RegularExpressions.Regex.Match(html, "<div class=\"fd [^\"]*\"[^>]*data-idx=\"" + idx + "\">(.*?)(?=<div class=\"fd |<h2>|\\z)", System.Text.RegularExpressions.RegexOptions.Singleline); if (!m.Success) return ""; return m.Value; }
+        { var m = Regex.Match(html, "<div class=\"fd [^\"]*\"[^>]*data-idx=\"" + idx + "\">(.*?)(?=<div class=\"fd |<h2>|\\z)", RegexOptions.Singleline); if (!m.Success) return ""; return m.Value; }
         // 热点榜（累积不稳 / 异步掉线汇总）那张卡的下标：泄露类卡片里带「累积热点榜」的那张
         private static string HotIdx(string html)
         {
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(html, "data-cat=\"泄露\" data-idx=\"(\\d+)\""))
+            foreach (Match m in Regex.Matches(html, "data-cat=\"泄露\" data-idx=\"(\\d+)\""))
                 if (BlockOf(html, m.Groups[1].Value).Contains("累积热点榜")) return m.Groups[1].Value;
             return "";
         }
         private static string FirstLeakIdx(string html)
         {
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(html, "data-cat=\"泄露\" data-idx=\"(\\d+)\""))
+            foreach (Match m in Regex.Matches(html, "data-cat=\"泄露\" data-idx=\"(\\d+)\""))
             { string idx = m.Groups[1].Value; if (BlockOf(html, idx).IndexOf("累积热点榜", StringComparison.Ordinal) < 0) return idx; }
             return "";
         }
@@ -470,7 +470,7 @@ namespace War3MapCheck
             int j = html.IndexOf('"', i); if (j <= i) return ""; return html.Substring(i, j - i);
         }
         private static List<string> ExIds(string html)
-        { var r = new List<string>(); foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(html, "data-exid=\"([0-9a-f]{8})\"")) r.Add(m.Groups[1].Value); return r; }
+        { var r = new List<string>(); foreach (Match m in Regex.Matches(html, "data-exid=\"([0-9a-f]{8})\"")) r.Add(m.Groups[1].Value); return r; }
         private static int RuleLines(string text)
         {
             // Blank lines and lines starting with "#" are not rules. The profile header counts 0.
@@ -1337,7 +1337,7 @@ namespace War3MapCheck
                 };
                 // The optimizer state is shared by every report of this run, so each page's
                 // request first points it back at its own map and findings.
-                ses.Optimize = delegate(System.Collections.Generic.Dictionary<string, string> q) { Optimizer.Target = srcMap; Optimizer.SetBase(new List<Finding>(allFound), srcMap); return Optimizer.Handle(q); };
+                ses.Optimize = delegate(Dictionary<string, string> q) { Optimizer.Target = srcMap; Optimizer.SetBase(new List<Finding>(allFound), srcMap); return Optimizer.Handle(q); };
                 ses.AddExempt = (cardIdx, reason) =>
                 {
                     // "!none" comes from --无豁免. In that mode the page may not write to any
@@ -1406,7 +1406,7 @@ namespace War3MapCheck
             }
         }
         // 报告排序：严重度（高危→中危→低危→提示），同级内再按分类 + 行号
-        public static void SortFindings(System.Collections.Generic.List<Finding> f)
+        public static void SortFindings(List<Finding> f)
         {
             // Within a severity, findings sort by ordinal category and then by line. List.Sort is
             // unstable, so ties may reorder between runs.

@@ -386,7 +386,7 @@ namespace War3MapCheck
             // The index is read recursively as a full argument, so an index can itself be a call
             // or another array access.
             if (r.I32() == 1) sub = new WtgArrayArg { Value = val, Index = ReadArg() };
-            return sub ?? (object)new WtgArg { Kind = type, Value = val };
+            return sub ?? new WtgArg { Kind = type, Value = val };
         }
 
         // 类型桶 → 中文名

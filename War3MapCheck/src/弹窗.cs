@@ -26,14 +26,14 @@ namespace War3MapCheck
 			// top-docked controls.
 			this.Text = "环境（改图要用的东西在不在 / 缺了怎么装）";
 			this.Font = new Font("Microsoft YaHei", 9f);
-			this.ClientSize = new System.Drawing.Size(980, 520);
+			this.ClientSize = new Size(980, 520);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.MinimizeBox = false;
 			this.MaximizeBox = false;
 			Label label = new Label();
 			label.Dock = DockStyle.Top;
 			label.Height = 66;
-			label.Padding = new System.Windows.Forms.Padding(12, 8, 12, 0);
+			label.Padding = new Padding(12, 8, 12, 0);
 			label.Text = "检查器本身只要这一个 exe 就能出报告；但「一键优化 / 只优化这一条」要真的改地图包里的 war3map.wtg，\n得在本机有下面这几样。缺的那个会在「状态」里写清楚，选中一行看右边“怎么装”。\n（地图数据不用装：wtg 就是从你自己的地图包里抽出来的。）";
 			this._lv.View = View.Details;
 			this._lv.FullRowSelect = true;
@@ -61,25 +61,25 @@ namespace War3MapCheck
 			Panel panel = new Panel();
 			panel.Dock = DockStyle.Bottom;
 			panel.Height = 46;
-			panel.Padding = new System.Windows.Forms.Padding(10);
+			panel.Padding = new Padding(10);
 			this._open.Text = "打开下载页";
-			this._open.Bounds = new System.Drawing.Rectangle(10, 8, 120, 30);
+			this._open.Bounds = new Rectangle(10, 8, 120, 30);
 			this._open.Click += delegate(object s, EventArgs e)
 			{
 				this.打开下载页();
 			};
 			Button btnRecheck = new Button();
 			btnRecheck.Text = "重新检查";
-			btnRecheck.Bounds = new System.Drawing.Rectangle(140, 8, 100, 30);
+			btnRecheck.Bounds = new Rectangle(140, 8, 100, 30);
 			btnRecheck.Click += delegate(object s, EventArgs e)
 			{
 				this.填();
 			};
 			Button btnClose = new Button();
 			btnClose.Text = "关闭";
-			btnClose.Bounds = new System.Drawing.Rectangle(870, 8, 100, 30);
+			btnClose.Bounds = new Rectangle(870, 8, 100, 30);
 			btnClose.DialogResult = DialogResult.OK;
-			panel.Controls.AddRange(new System.Windows.Forms.Control[]
+			panel.Controls.AddRange(new Control[]
 			{
 				this._open,
 				btnRecheck,
@@ -199,7 +199,7 @@ namespace War3MapCheck
 		{
 			this.Text = "选一个目标（只改指向它的派发点：无视条件 → 检查条件）";
 			this.Font = new Font("Microsoft YaHei", 9f);
-			this.ClientSize = new System.Drawing.Size(560, 420);
+			this.ClientSize = new Size(560, 420);
 			this.StartPosition = FormStartPosition.CenterParent;
 			ListBox listBox = new ListBox
 			{
@@ -217,24 +217,24 @@ namespace War3MapCheck
 			Label label = new Label();
 			label.Dock = DockStyle.Top;
 			label.Height = 52;
-			label.Padding = new System.Windows.Forms.Padding(10, 8, 10, 0);
+			label.Padding = new Padding(10, 8, 10, 0);
 			label.Text = "这张卡里列出的目标（已按名字还原成编辑器触发器名）。\n选一个 → 只把「指向它」的派发点改成「检查条件」；改完拿副本试玩，不对就用「副本：从原图重来」。";
 			Panel panel = new Panel();
 			panel.Dock = DockStyle.Bottom;
 			panel.Height = 44;
-			panel.Padding = new System.Windows.Forms.Padding(10);
+			panel.Padding = new Padding(10);
 			Button btnOk = new Button();
 			btnOk.Text = "就这个";
-			btnOk.Bounds = new System.Drawing.Rectangle(330, 8, 100, 28);
+			btnOk.Bounds = new Rectangle(330, 8, 100, 28);
 			btnOk.Click += delegate(object s, EventArgs e)
 			{
 				this.确认(listBox);
 			};
 			Button btnCancel = new Button();
 			btnCancel.Text = "取消";
-			btnCancel.Bounds = new System.Drawing.Rectangle(440, 8, 100, 28);
+			btnCancel.Bounds = new Rectangle(440, 8, 100, 28);
 			btnCancel.DialogResult = DialogResult.Cancel;
-			panel.Controls.AddRange(new System.Windows.Forms.Control[]
+			panel.Controls.AddRange(new Control[]
 			{
 				btnOk,
 				btnCancel
@@ -274,7 +274,7 @@ namespace War3MapCheck
 		{
 			this.Text = "一键优化（整图，按类别）—— 一律改在工作副本上，原图不动";
 			this.Font = new Font("Microsoft YaHei", 9f);
-			this.ClientSize = new System.Drawing.Size(1120, 520);
+			this.ClientSize = new Size(1120, 520);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.MinimizeBox = false;
 			this.MaximizeBox = false;
@@ -391,26 +391,26 @@ namespace War3MapCheck
 			Label label = new Label();
 			label.Dock = DockStyle.Top;
 			label.Height = 58;
-			label.Padding = new System.Windows.Forms.Padding(12, 8, 12, 0);
+			label.Padding = new Padding(12, 8, 12, 0);
 			// The counts are per category for fixers (oneClickKinds, reviewKinds) but per finding for
 			// advice-only groups (adviceOnlyFindings).
 			label.Text = "本图共 " + findings.Count.ToString() + " 条结论：可一键 " + oneClickKinds.ToString() + " 类、须逐条核 " + reviewKinds.ToString() + " 类、仅建议 " + adviceOnlyFindings.ToString() + " 条（**按这张图的结论现算的**，所以别的作者的图会不一样）。\n选中一项 → 点右下「整图执行」：只跑当前图，改动写在原图旁边的 <原名>_已优化.w3x 上（原图不动，跑完自动复检）。";
 			Panel panel = new Panel();
 			panel.Dock = DockStyle.Bottom;
 			panel.Height = 46;
-			panel.Padding = new System.Windows.Forms.Padding(10);
+			panel.Padding = new Padding(10);
 			Button btnRun = new Button();
 			btnRun.Text = "整图执行";
-			btnRun.Bounds = new System.Drawing.Rectangle(880, 8, 110, 30);
+			btnRun.Bounds = new Rectangle(880, 8, 110, 30);
 			btnRun.Click += delegate(object s, EventArgs e)
 			{
 				this.确认();
 			};
 			Button btnCancel = new Button();
 			btnCancel.Text = "取消";
-			btnCancel.Bounds = new System.Drawing.Rectangle(998, 8, 110, 30);
+			btnCancel.Bounds = new Rectangle(998, 8, 110, 30);
 			btnCancel.DialogResult = DialogResult.Cancel;
-			panel.Controls.AddRange(new System.Windows.Forms.Control[]
+			panel.Controls.AddRange(new Control[]
 			{
 				btnRun,
 				btnCancel
@@ -477,7 +477,7 @@ namespace War3MapCheck
 		{
 			this.Text = "只优化这一条";
 			this.Font = new Font("Microsoft YaHei", 9f);
-			this.ClientSize = new System.Drawing.Size(560, 210);
+			this.ClientSize = new Size(560, 210);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.FormBorderStyle = FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
@@ -485,30 +485,30 @@ namespace War3MapCheck
 			Label lblWhat = new Label();
 			lblWhat.Text = "将要做：";
 			lblWhat.AutoSize = true;
-			lblWhat.Location = new System.Drawing.Point(14, 14);
+			lblWhat.Location = new Point(14, 14);
 			TextBox txtWhat = new TextBox();
 			txtWhat.Multiline = true;
 			txtWhat.ReadOnly = true;
-			txtWhat.Bounds = new System.Drawing.Rectangle(14, 36, 530, 70);
+			txtWhat.Bounds = new Rectangle(14, 36, 530, 70);
 			txtWhat.Text = 做什么;
 			Label lblCopy = new Label();
 			lblCopy.Text = "改在（原图不动）：";
 			lblCopy.AutoSize = true;
-			lblCopy.Location = new System.Drawing.Point(14, 116);
+			lblCopy.Location = new Point(14, 116);
 			TextBox txtCopy = new TextBox();
 			txtCopy.Multiline = true;
 			txtCopy.ReadOnly = true;
-			txtCopy.Bounds = new System.Drawing.Rectangle(14, 138, 530, 40);
+			txtCopy.Bounds = new Rectangle(14, 138, 530, 40);
 			txtCopy.Text = 副本;
 			Button btnRun = new Button();
 			btnRun.Text = "执行";
 			btnRun.DialogResult = DialogResult.OK;
-			btnRun.Bounds = new System.Drawing.Rectangle(364, 184, 88, 26);
+			btnRun.Bounds = new Rectangle(364, 184, 88, 26);
 			Button btnCancel = new Button();
 			btnCancel.Text = "取消";
 			btnCancel.DialogResult = DialogResult.Cancel;
-			btnCancel.Bounds = new System.Drawing.Rectangle(458, 184, 88, 26);
-			base.Controls.AddRange(new System.Windows.Forms.Control[]
+			btnCancel.Bounds = new Rectangle(458, 184, 88, 26);
+			base.Controls.AddRange(new Control[]
 			{
 				lblWhat,
 				txtWhat,
@@ -528,7 +528,7 @@ namespace War3MapCheck
 		{
 			this.Text = "豁免这一条（写进 豁免\\" + profile + ".txt）";
 			this.Font = new Font("Microsoft YaHei", 9f);
-			this.ClientSize = new System.Drawing.Size(680, 250);
+			this.ClientSize = new Size(680, 250);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.FormBorderStyle = FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
@@ -536,34 +536,34 @@ namespace War3MapCheck
 			Label lblTitle = new Label();
 			lblTitle.Text = 标题;
 			lblTitle.AutoSize = false;
-			lblTitle.Bounds = new System.Drawing.Rectangle(14, 12, 650, 34);
+			lblTitle.Bounds = new Rectangle(14, 12, 650, 34);
 			lblTitle.Font = new Font("Microsoft YaHei", 9.5f, FontStyle.Bold);
 			Label lblRule = new Label();
 			lblRule.Text = "将写进档案的规则行（可手改）：";
 			lblRule.AutoSize = true;
-			lblRule.Location = new System.Drawing.Point(14, 52);
+			lblRule.Location = new Point(14, 52);
 			TextBox txtRule = new TextBox();
 			txtRule.Multiline = true;
-			txtRule.Bounds = new System.Drawing.Rectangle(14, 74, 650, 56);
+			txtRule.Bounds = new Rectangle(14, 74, 650, 56);
 			txtRule.Text = 规则行;
 			Label lblReason = new Label();
 			lblReason.Text = "理由（写进档案，给自己看的）：";
 			lblReason.AutoSize = true;
-			lblReason.Location = new System.Drawing.Point(14, 138);
+			lblReason.Location = new Point(14, 138);
 			TextBox txtReason = new TextBox();
-			txtReason.Bounds = new System.Drawing.Rectangle(14, 160, 650, 26);
+			txtReason.Bounds = new Rectangle(14, 160, 650, 26);
 			txtReason.Text = "这张图就是我这么写的";
 			Button btnWrite = new Button();
 			btnWrite.Text = "写入档案";
 			btnWrite.DialogResult = DialogResult.OK;
-			btnWrite.Bounds = new System.Drawing.Rectangle(484, 200, 88, 28);
+			btnWrite.Bounds = new Rectangle(484, 200, 88, 28);
 			Button btnCancel = new Button();
 			btnCancel.Text = "取消";
 			btnCancel.DialogResult = DialogResult.Cancel;
-			btnCancel.Bounds = new System.Drawing.Rectangle(578, 200, 86, 28);
+			btnCancel.Bounds = new Rectangle(578, 200, 86, 28);
 			this.规则行字段 = txtRule;
 			this.理由字段 = txtReason;
-			base.Controls.AddRange(new System.Windows.Forms.Control[]
+			base.Controls.AddRange(new Control[]
 			{
 				lblTitle,
 				lblRule,
@@ -776,16 +776,16 @@ namespace War3MapCheck
 		{
 			this._file = file;
 			this.Text = "豁免档案 —— " + Path.GetFileName(file);
-			base.Size = new System.Drawing.Size(820, 480);
+			base.Size = new Size(820, 480);
 			this.StartPosition = FormStartPosition.CenterParent;
 			this.MinimizeBox = false;
 			this.MaximizeBox = false;
 			this.Font = new Font("微软雅黑", 9f);
-			this.BackColor = System.Drawing.Color.White;
+			this.BackColor = Color.White;
 			this._tip.Dock = DockStyle.Top;
 			this._tip.Height = 50;
-			this._tip.Padding = new System.Windows.Forms.Padding(10, 4, 10, 0);
-			this._tip.ForeColor = System.Drawing.Color.FromArgb(70, 70, 70);
+			this._tip.Padding = new Padding(10, 4, 10, 0);
+			this._tip.ForeColor = Color.FromArgb(70, 70, 70);
 			this._box.Dock = DockStyle.Fill;
 			this._box.Font = new Font("Consolas", 9.5f);
 			this._box.IntegralHeight = false;
@@ -836,7 +836,7 @@ namespace War3MapCheck
 			{
 				this.Close();
 			};
-			panel.Controls.AddRange(new System.Windows.Forms.Control[]
+			panel.Controls.AddRange(new Control[]
 			{
 				btnUndo,
 				btnClear,

@@ -125,7 +125,7 @@ namespace War3MapCheck
                                 // built above character for character, or the advice keeps the
                                 // wrong site note.
                                 advice = advice.Replace("（所在触发器可被反复触发，句柄会持续累积）", "（判定型回调：判完就清除当前计时器，只跑一次）");
-                                // _rateNote is a static hand-off: the next Mk call (line 113)
+                                // _rateNote is a static hand-off: the next Mk call
                                 // appends it to Advice and clears it. So it must be set after the
                                 // previous Mk and before this one.
                                 _rateNote = "；" + freqNote;
@@ -186,7 +186,7 @@ namespace War3MapCheck
                 var q = new Queue<string>();
                 var qd = new Queue<int>();
                 // seen is fresh for every timer, so a function reachable from several timers keeps
-                // the smallest period (line 168).
+                // the smallest period.
                 if (!seen.Add(kv.Key)) continue;
                 q.Enqueue(kv.Key); qd.Enqueue(0);
                 while (q.Count > 0)

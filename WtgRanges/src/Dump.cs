@@ -15,10 +15,10 @@ namespace War3MapCheck
             // arguments stay at indexes 0 and 1.
             bool showLog = argList.Remove("--loadlog");
             string textOut = null;
-            int ti0 = argList.IndexOf("--text");
+            int textAt = argList.IndexOf("--text");
             // The flag and its value are removed together; a trailing "--text" with no value is
             // left in the list and counts as a positional argument.
-            if (ti0 >= 0 && ti0 + 1 < argList.Count) { textOut = argList[ti0 + 1]; argList.RemoveRange(ti0, 2); }
+            if (textAt >= 0 && textAt + 1 < argList.Count) { textOut = argList[textAt + 1]; argList.RemoveRange(textAt, 2); }
             // Exit codes: 2 for bad usage, 1 for a parse failure, 3 for an unexpected exception, 0
             // on success.
             if (argList.Count < 2) { Console.Error.WriteLine("用法: WtgRanges <war3map.wtg> <out.tsv> [--loadlog] [--text <out.txt>]"); return 2; }
